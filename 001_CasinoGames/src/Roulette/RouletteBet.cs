@@ -139,7 +139,7 @@ public sealed class RouletteRound
     public RouletteRoundResult ToResult() => new()
     {
         Number = FinalNumber,
-        Color = RouletteWheel.ColorOf(FinalNumber).ToString(),
+        Color = RouletteWheel.ColorOf(FinalNumber).ToString().ToLowerInvariant(),
         Bets = _bets.Select(b => new RouletteBetResultDto
         {
             UserId = b.UserId,
