@@ -98,13 +98,6 @@ namespace Casino.Common
         }
     }
 
-    public enum JoinPayloadStatus
-    {
-        Ok,
-        Malformed,
-        OutdatedClient
-    }
-
     public sealed class JoinPayloadResult
     {
         public JoinPayloadStatus Status { get; }

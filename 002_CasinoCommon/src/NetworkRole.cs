@@ -60,16 +60,13 @@ namespace Casino.Common
         public override string ToString() => Username + " (" + UserId.ToString() + ")";
     }
 
-    /// The parts of an avatar's look that a player can choose.
-    public enum StyleSlot { Head, Suit, Accessory }
-
     /// A chosen look: one letter per slot, `a` through `z`, in slot order.
     /// A letter that cannot be read parses as the first choice.
     public sealed class PlayerStyle
     {
         public const int MaxChoices = 26;
         /// <summary>
-        /// This is three, one per StyleSlot, and it sizes both the choices array and the string
+        /// This is thirteen, one per StyleSlot, and it sizes both the choices array and the string
         /// form.
         /// </summary>
         public static readonly int SlotCount = Enum.GetValues(typeof(StyleSlot)).Length;
@@ -96,7 +93,7 @@ namespace Casino.Common
             var style = new PlayerStyle();
             var value = text ?? "";
             var i = 0;
-            // Extra letters are ignored and missing ones leave choice 0, so "" parses as "aaa". An
+            // Extra letters are ignored and missing ones leave choice 0, so "" parses as all "a". An
             // uppercase or non-letter character also reads as 0.
             while (i < SlotCount && i < value.Length)
             {

@@ -10,6 +10,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Casino.Client.Api;
+using Casino.Client.World;
 using Casino.Common;
 using Casino.Common.Http;
 using Casino.Shared.Contracts;

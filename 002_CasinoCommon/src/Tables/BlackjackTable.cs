@@ -238,8 +238,8 @@ namespace Casino.Common.Tables
                 && typed != BlackjackActions.Stand
                 && typed != BlackjackActions.Double
                 && typed != BlackjackActions.Split
-                && typed != BlackjackActions.InsuranceAccept
-                && typed != BlackjackActions.InsuranceDecline)
+                && typed != BlackjackActions.Surrender
+                && typed != BlackjackActions.Insurance)
                 return;
 
             server?.OnAction(rpc.Receive.SenderClientId, typed);

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Casino.Common.Games.Slots;
 using Newtonsoft.Json;
 using Unity.Collections;
 using Unity.Netcode;

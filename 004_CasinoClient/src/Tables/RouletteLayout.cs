@@ -32,17 +32,17 @@ public static class RouletteLayout
     /// whose centre is nearest; otherwise it is the number or outside box under it.
     public static RouletteSpot SpotAt(Vector2 point)
         => RouletteSpot.All.Where(spot => AreaOf(spot).Contains(point))
-            .OrderBy(spot => !spot.IsInside || spot.Kind == RouletteBetKind.Single ? float.MaxValue : (AreaOf(spot).center - point).sqrMagnitude)
+            .OrderBy(spot => !spot.IsInside || spot.Kind == RouletteBetKind.Straight ? float.MaxValue : (AreaOf(spot).center - point).sqrMagnitude)
             .FirstOrDefault();
 
     /// The rectangle a spot is chipped on, in the plane above. Inside spots are laid out from the
     /// cells of their own numbers, so a split is always drawn between the cells it covers.
     public static Rect AreaOf(RouletteSpot spot) => spot.Kind switch
     {
-        RouletteBetKind.Single => CellOf(spot.Numbers[0]),
+        RouletteBetKind.Straight => CellOf(spot.Numbers[0]),
         RouletteBetKind.Column => new Rect(13 * CellWidth, CellOf(spot.Numbers[0]).y, CellWidth, CellHeight),
         RouletteBetKind.Dozen => new Rect(CellWidth * (1 + (spot.Numbers[0] - 1) / 3), 3 * CellHeight, 4 * CellWidth, OutsideHeight),
-        RouletteBetKind.Outside => new Rect(
+        RouletteBetKind.EvenMoney => new Rect(
             CellWidth * (1 + Array.IndexOf(OutsideLayout, spot.Code) * 2),
             3 * CellHeight + OutsideHeight,
             2 * CellWidth,

@@ -166,7 +166,7 @@ public sealed class CharacterPanel
         (StyleSlot.Hair, "Hair"), (StyleSlot.HairColor, "Hair color"),
         (StyleSlot.Hat, "Hat"), (StyleSlot.HatColor, "Hat color"), (StyleSlot.Extra, "Extra"),
         (StyleSlot.Top, "Top"), (StyleSlot.TopColor, "Top color"),
-        (StyleSlot.Pants, "Pants"), (StyleSlot.PantsColor, "Pants color"), (StyleSlot.Shoes, "Shoes"),
+        (StyleSlot.Bottom, "Pants"), (StyleSlot.BottomColor, "Pants color"), (StyleSlot.Shoes, "Shoes"),
     };
 
     private static T Add<T>(VisualElement parent, T element, string className) where T : VisualElement

@@ -758,7 +758,7 @@ namespace Casino.Client.UI
             var body = CasinoPlayer.Find(friend.UserId);
             if (controller == null || body == null)
             {
-                friendsPanel.ShowMessage("Can't find " + friend.Username + " in the casino right now.", isError: true);
+                friendsPanel.ShowMessage("Can't find " + friend.Username + " in the casino right now.", error: true);
                 return;
             }
 

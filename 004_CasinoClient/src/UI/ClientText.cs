@@ -9,9 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Casino.Client.Bootstrap;
 using Casino.Common.Http;
-using Casino.Common.Poker;
 using Casino.Common.Tables;
 using Casino.Games.Blackjack;
 using Casino.Games.Roulette;
@@ -291,11 +289,11 @@ public static class ClientText
     {
         var what = spot.Kind switch
         {
-            RouletteBetKind.Single => $"Number {spot.Code}",
+            RouletteBetKind.Straight => $"Number {spot.Code}",
             RouletteBetKind.SixLine => $"Six line {spot.Code}",
             RouletteBetKind.Column => $"Column {spot.Code[6..]}",
             RouletteBetKind.Dozen => RouletteCellLabel(spot),
-            RouletteBetKind.Outside => RouletteCellLabel(spot),
+            RouletteBetKind.EvenMoney => RouletteCellLabel(spot),
             _ => $"{spot.Kind} {spot.Code}",
         };
         // The range runs from one bet unit to the maximum the rules allow for this particular

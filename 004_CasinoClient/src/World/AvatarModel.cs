@@ -111,7 +111,7 @@ namespace Casino.Client.World
         {
             StyleSlot.Skin => SkinColors.Length,
             StyleSlot.HairColor => HairColors.Length,
-            StyleSlot.TopColor or StyleSlot.BottomColor or StyleSlot.CostumeColor =>
+            StyleSlot.TopColor or StyleSlot.BottomColor or StyleSlot.HatColor =>
                 CasinoLook.Current != null ? CasinoLook.Current.Palettes.Length : 1,
             _ => Find(kind)?.Options.Length ?? 1,
         };
@@ -134,11 +134,11 @@ namespace Casino.Client.World
 
             // Kept in locals because the top and costume flags decide below which other parts and
             // hair appear.
-            Option accessory = Chosen(style, StyleSlot.Accessory);
+            Option accessory = Chosen(style, StyleSlot.Extra);
             Option top = Chosen(style, StyleSlot.Top);
-            Option costume = Chosen(style, StyleSlot.Costume);
+            Option costume = Chosen(style, StyleSlot.Hat);
 
-            Show(Chosen(style, StyleSlot.Head), true);
+            Show(Chosen(style, StyleSlot.Face), true);
             Show(accessory, true);
             Show(top, true);
             Show(costume, true);
@@ -193,7 +193,7 @@ namespace Casino.Client.World
             // Palettes wrap inside PaintPalette; a bottom hidden by a costume is still recolored,
             // just not visible.
             PaintPalette(top, style[StyleSlot.TopColor]);
-            PaintPalette(costume, style[StyleSlot.CostumeColor]);
+            PaintPalette(costume, style[StyleSlot.HatColor]);
             PaintPalette(Chosen(style, StyleSlot.Bottom), style[StyleSlot.BottomColor]);
         }
 

@@ -6,9 +6,12 @@
  * down to the last local sender seen. Whichever loop ends first closes both sockets, which ends
  * the other, and Closed completes once both have stopped.
  */
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Casino.Client.World;
 

@@ -4,6 +4,7 @@
  * behind or too far from the main camera. It projects the rest to a point above the head and drops
  * the labels of players who have despawned. Clear removes them all at once.
  */
+using System.Collections.Generic;
 using Casino.Client.Friends;
 using Casino.Common;
 using UnityEngine;

@@ -7,6 +7,7 @@
  * static members hold and publish this client's chosen style and build a body from the current
  * CasinoLook.
  */
+using System;
 using Casino.Client.Tables.Views;
 using Casino.Common;
 using Unity.Netcode;

@@ -3,6 +3,7 @@
  * poker table and slot machine for the user's id. It then asks that object's TableLook for the
  * seat transform. Nothing is cached, so every call reflects current state.
  */
+using System;
 using Casino.Common;
 using Casino.Common.Tables;
 using UnityEngine;

@@ -99,7 +99,7 @@ namespace Casino.Client.Tables.Play
             AddAction(board, "SPLIT", ControlBoard.Purple, BlackjackActions.Split);
             AddAction(board, "SURRENDER", ControlBoard.Purple, BlackjackActions.Surrender);
             insure = board.Button("INSURANCE", new(-0.13f, 0), new(0.24f, 0.07f), ControlBoard.Gold,
-                () => Table.RequestAction(BlackjackActions.Insure));
+                () => Table.RequestAction(BlackjackActions.Insurance));
             decline = board.Button("NO THANKS", new(0.13f, 0), new(0.24f, 0.07f), ControlBoard.Purple,
                 () => Table.RequestAction(BlackjackActions.Stand));
             credits = board.Label(new(0, -0.075f), new(0.5f, 0.04f), 0.032f);

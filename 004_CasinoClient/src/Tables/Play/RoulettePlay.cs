@@ -134,7 +134,7 @@ namespace Casino.Client.Tables.Play
             // The quad's collider is removed, so the mark is only visual.
             UnityEngine.Object.Destroy(mark.GetComponent<Collider>());
             mark.name = "Mark";
-            var at = RouletteLayout.ToTable(cell.center, Look.LayoutSize);
+            var at = RouletteLayout.ToTable(cell.center, Look.LayoutSize, 0);
             mark.transform.SetParent(parent, false);
             mark.transform.localPosition = new(at.x, at.z, 0.003f);
             // The board lies flat: its X and Y axes are the table's x and z.

@@ -52,7 +52,7 @@ namespace Casino.Client.Tables.Views
             // Board and pot are laid out in the local player's chair frame so they face that
             // player; anyone without a seat gets the surface's own rotation.
             var facing = myChair != null ? myChair.rotation : Look.Surface.rotation;
-            Vector3 OnFelt(float right, float away) => OnSurface() + facing * new Vector3(right, 0, away);
+            Vector3 OnFelt(float right, float away) => OnSurface(0, 0) + facing * new Vector3(right, 0, away);
 
             Pieces.Begin(Shoe);
             // Cards sit 0.21 apart around the middle, so five cards land at -0.42, -0.21, 0, 0.21

@@ -7,6 +7,7 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using Casino.Client.UI;
 using Casino.Client.World;
 using Casino.Common;
 using Casino.Common.Tables;
