@@ -30,6 +30,15 @@ public sealed class GameServiceFixture
         throw new InvalidOperationException("The game service did not start.");
     }
 
+    /// <summary>Calls the game server's side of the service, as the dedicated server would.</summary>
+    public string Internal(string path, object body)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add(Shared.InternalApi.ServiceKeyHeader, ServiceKey);
+        var response = http.PostAsync(Url + path, new StringContent(ApiJson.Serialize(body), System.Text.Encoding.UTF8, "application/json")).Result;
+        return response.Content.ReadAsStringAsync().Result;
+    }
+
     public ApiClient NewClient() => new(new UnityWebRequestTransport(Url), new MemoryTokenStore());
 
     public static int FreePort(SocketType type, ProtocolType protocol)

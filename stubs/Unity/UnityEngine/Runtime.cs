@@ -49,7 +49,7 @@ namespace UnityEngine
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Casino_Data");
         public static string persistentDataPath { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "casino");
-        public static bool isQuitting { get; private set; }
+        public static bool isQuitting { get; internal set; }
         public static void Quit() => isQuitting = true;
         public static int targetFrameRate { get; set; } = -1;
     }
@@ -76,29 +76,36 @@ namespace UnityEngine
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)source.NextDouble() * (maxInclusive - minInclusive);
     }
 
+    /// <summary>Kept in a file; several processes may share it, so Save merges only this one's changes.</summary>
     public static class PlayerPrefs
     {
         static Dictionary<string, string> values;
+        static readonly Dictionary<string, string> changes = new();
         /// <summary>The file the preferences live in; the player may point it elsewhere.</summary>
         public static string FilePath { get; set; } = Path.Combine(Application.persistentDataPath, "prefs.txt");
 
-        static Dictionary<string, string> Values
+        static Dictionary<string, string> Read()
         {
-            get
-            {
-                if (values != null) return values;
-                values = new Dictionary<string, string>();
-                if (File.Exists(FilePath))
-                    foreach (var line in File.ReadAllLines(FilePath))
-                        if (line.IndexOf('\t') is var tab and > 0)
-                            values[Uri.UnescapeDataString(line[..tab])] = Uri.UnescapeDataString(line[(tab + 1)..]);
-                return values;
-            }
+            var read = new Dictionary<string, string>();
+            if (File.Exists(FilePath))
+                foreach (var line in File.ReadAllLines(FilePath))
+                    if (line.IndexOf('\t') is var tab and > 0)
+                        read[Uri.UnescapeDataString(line[..tab])] = Uri.UnescapeDataString(line[(tab + 1)..]);
+            return read;
+        }
+
+        static Dictionary<string, string> Values => values ??= Read();
+
+        static void Change(string key, string value)
+        {
+            if (value == null) Values.Remove(key); else Values[key] = value;
+            changes[key] = value;
+            Save();
         }
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-        public static void SetString(string key, string value) { Values[key] = value ?? ""; Save(); }
+        public static void DeleteKey(string key) => Change(key, null);
+        public static void SetString(string key, string value) => Change(key, value ?? "");
         public static void SetInt(string key, int value) => SetString(key, value.ToString());
         public static void SetFloat(string key, float value) => SetString(key, value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) ? v : defaultValue;
@@ -108,8 +115,13 @@ namespace UnityEngine
 
         public static void Save()
         {
+            if (changes.Count == 0) return;
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllLines(FilePath, Values.Select(p => Uri.EscapeDataString(p.Key) + "\t" + Uri.EscapeDataString(p.Value)));
+            var merged = Read();
+            foreach (var (key, value) in changes)
+                if (value == null) merged.Remove(key); else merged[key] = value;
+            changes.Clear();
+            File.WriteAllLines(FilePath, merged.Select(p => Uri.EscapeDataString(p.Key) + "\t" + Uri.EscapeDataString(p.Value)));
         }
 
         /// <summary>Forgets what was read, so the next read loads the file again.</summary>
