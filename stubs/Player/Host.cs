@@ -53,7 +53,8 @@ public sealed class Host
             InputSystem.SetButton(path, false);
             held.RemoveAll(h => h.Path == path);
         }
-        while (!Busy && commands.TryDequeue(out var line))
+        // One command a frame, so each one's effect is there for the next, as a player's would be.
+        if (!Busy && commands.TryDequeue(out var line))
         {
             try { Run(line.Trim()); }
             catch (Exception e) { Output.WriteLine("! " + e.Message); }

@@ -14,6 +14,15 @@ var reader = new Thread(() =>
     while (Console.In.ReadLine() is { } line) host.Enqueue(line);
     if (!NetworkRole.IsServer) host.Enqueue("quit");
 }) { IsBackground = true };
+// Ctrl-C or a stop signal ends the loop, so the server tells its clients it is going.
+using var interrupt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, Stop);
+using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, Stop);
 host.Start();
 reader.Start();
 host.RunLoop();
+
+static void Stop(System.Runtime.InteropServices.PosixSignalContext context)
+{
+    context.Cancel = true;
+    Application.Quit();
+}

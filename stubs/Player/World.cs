@@ -28,6 +28,11 @@ static class World
         }
         bool Close(Component c) => Vector3.Distance(c.transform.position, camera.transform.position) < Near;
 
+        if (Casino.Common.CasinoPlayer.Local is { } me)
+        {
+            var p = me.transform.position;
+            text.Append(string.Create(CultureInfo.InvariantCulture, $"  you: {me.Username} at {p.x:0.0} {p.z:0.0} facing {me.transform.eulerAngles.y:0}\n"));
+        }
         foreach (var button in Object.FindObjectsByType<WorldButton>(FindObjectsSortMode.None).Where(Close))
             text.Append($"  button \"{button.Text}\"{(button.Usable ? "" : " (unusable)")} {At(button.transform.position)}\n");
         foreach (var label in Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None).Where(Close))

@@ -54,7 +54,7 @@ namespace Unity.Netcode
 
         void OnDestroy()
         {
-            if (IsListening) ShutdownNow();
+            if (IsListening) Shutdown();
             if (Singleton == this) Singleton = null;
         }
 
