@@ -24,5 +24,5 @@ host.RunLoop();
 static void Stop(System.Runtime.InteropServices.PosixSignalContext context)
 {
     context.Cancel = true;
-    Application.Quit();
+    PlayerLoop.Context.Post(_ => Application.Quit(), null);
 }

@@ -50,7 +50,14 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "casino");
         public static bool isQuitting { get; internal set; }
-        public static void Quit() => isQuitting = true;
+        /// <summary>Asked before quitting; a handler that answers false holds the quit until Quit is called again.</summary>
+        public static event Func<bool> wantsToQuit;
+        public static void Quit()
+        {
+            foreach (Func<bool> ask in wantsToQuit?.GetInvocationList() ?? Array.Empty<Delegate>())
+                if (!ask()) return;
+            isQuitting = true;
+        }
         public static int targetFrameRate { get; set; } = -1;
     }
 

@@ -61,7 +61,7 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => values[id] = value;
         public void SetFloat(int id, float value) => values[id] = value;
         public void Clear() => values.Clear();
-        internal IEnumerable<object> Values => values.Values;
+        public IEnumerable<object> Values => values.Values;
     }
 
     public class Renderer : Component
