@@ -43,6 +43,9 @@ static class World
         foreach (var label in Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None).Where(l => Close(l, Near)))
             if (label.enabled && label.text.Length > 0 && label.GetComponentInParent<WorldButton>() == null && At(label.transform.position) is { } at)
                 text.Append($"  sign \"{Plain(label.text)}\" {at}\n");
+        foreach (var look in Object.FindObjectsByType<Casino.Common.Tables.TableLook>(FindObjectsSortMode.None).Where(l => l.ReelCells.Length > 0 && Close(l, TableNear)))
+            text.Append("  reels " + string.Join(" | ", look.ReelCells.Chunk(3).Select(reel => string.Join(" ", reel.Select(cell =>
+                cell.PropertyBlock?.Values.OfType<Texture>().FirstOrDefault()?.name ?? "?"))))).Append('\n');
         foreach (var go in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => Close(t, TableNear)).Select(t => t.gameObject))
         {
             if (At(go.transform.position) is not { } at) continue;

@@ -130,7 +130,8 @@ namespace Unity.Netcode
     {
         NetworkObject networkObject;
         public NetworkObject NetworkObject => networkObject ??= GetComponentInParent<NetworkObject>();
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        /// <summary>The manager that spawned this object, as in Netcode (several may run in one process).</summary>
+        public NetworkManager NetworkManager => NetworkObject != null && NetworkObject.Manager != null ? NetworkObject.Manager : NetworkManager.Singleton;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;

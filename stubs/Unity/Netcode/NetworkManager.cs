@@ -133,7 +133,9 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; internal set; }
         public bool IsPlayerObject { get; internal set; }
-        public bool IsOwner => IsSpawned && NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+        public bool IsOwner => IsSpawned && Manager != null && OwnerClientId == Manager.LocalClientId;
+        /// <summary>The manager this object is spawned by; the server's singleton until then.</summary>
+        internal NetworkManager Manager;
         public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
         /// <summary>The name of the registered prefab this object was made from.</summary>
         public string PrefabName;
@@ -142,27 +144,24 @@ namespace Unity.Netcode
 
         public void Spawn(bool destroyWithScene = false) => SpawnWithOwnership(NetworkManager.ServerClientId, destroyWithScene);
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
+        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) =>
+            ServerSpawn(NetworkManager.Singleton, clientId, isPlayer: false);
+
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) =>
+            ServerSpawn(NetworkManager.Singleton, clientId, isPlayer: true);
+
+        internal void ServerSpawn(NetworkManager manager, ulong clientId, bool isPlayer)
         {
-            var manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsServer) throw new InvalidOperationException("Only the server can spawn objects.");
             if (IsSpawned) return;
-            SpawnLocal(manager, ++nextId, clientId, isPlayer: false);
-            manager.wire?.SendSpawn(this);
-        }
-
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
-        {
-            var manager = NetworkManager.Singleton;
-            if (manager == null || !manager.IsServer) throw new InvalidOperationException("Only the server can spawn objects.");
-            SpawnLocal(manager, ++nextId, clientId, isPlayer: true);
-            if (manager.clients.TryGetValue(clientId, out var client)) client.PlayerObject = this;
+            SpawnLocal(manager, ++nextId, clientId, isPlayer);
+            if (isPlayer && manager.clients.TryGetValue(clientId, out var client)) client.PlayerObject = this;
             manager.wire?.SendSpawn(this);
         }
 
         public void Despawn(bool destroy = true)
         {
-            var manager = NetworkManager.Singleton;
+            var manager = Manager;
             if (manager == null || !manager.IsServer || !IsSpawned) return;
             manager.wire?.SendDespawn(this);
             manager.spawned.Remove(NetworkObjectId);
@@ -172,13 +171,14 @@ namespace Unity.Netcode
         public void ChangeOwnership(ulong clientId)
         {
             OwnerClientId = clientId;
-            NetworkManager.Singleton?.wire?.SendSpawn(this);
+            Manager?.wire?.SendSpawn(this);
         }
 
         internal List<NetworkBehaviour> Behaviours() => behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true).ToList();
 
         internal void SpawnLocal(NetworkManager manager, ulong id, ulong owner, bool isPlayer)
         {
+            Manager = manager;
             NetworkObjectId = id;
             OwnerClientId = owner;
             IsPlayerObject = isPlayer;
@@ -206,7 +206,7 @@ namespace Unity.Netcode
 
         void OnDestroy()
         {
-            var manager = NetworkManager.Singleton;
+            var manager = Manager;
             if (IsSpawned && manager != null)
             {
                 if (manager.IsServer) manager.wire?.SendDespawn(this);

@@ -289,7 +289,7 @@ namespace Unity.Netcode
                 if (response.CreatePlayerObject && manager.NetworkConfig.PlayerPrefab != null)
                 {
                     var player = UnityEngine.Object.Instantiate(manager.NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
-                    player.GetComponent<NetworkObject>().SpawnAsPlayerObject(peer.ClientId);
+                    player.GetComponent<NetworkObject>().ServerSpawn(manager, peer.ClientId, isPlayer: true);
                 }
                 manager.RaiseClientConnected(peer.ClientId);
             }

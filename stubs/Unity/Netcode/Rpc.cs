@@ -18,7 +18,8 @@ namespace Unity.Netcode
     internal static class RpcPatcher
     {
         static bool patched;
-        [ThreadStatic] static bool delivering;
+        /// <summary>The received call being run here, which its prefix lets through once.</summary>
+        [ThreadStatic] static (object Target, MethodBase Method)? delivering;
 
         internal static void PatchAll()
         {
@@ -42,8 +43,12 @@ namespace Unity.Netcode
         /// <summary>Runs before every [Rpc] method: true runs it here, false means it was sent.</summary>
         static bool Prefix(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
         {
-            if (delivering) return true;
-            var manager = NetworkManager.Singleton;
+            if (delivering is { } d && ReferenceEquals(d.Target, __instance) && d.Method == __originalMethod)
+            {
+                delivering = null;
+                return true;
+            }
+            var manager = __instance.NetworkManager;
             if (manager == null || !manager.IsListening || manager.wire == null || !__instance.IsSpawned) return true;
             var target = __originalMethod.GetCustomAttribute<RpcAttribute>()!.Target;
             var rpcParams = __args.OfType<RpcParams>().FirstOrDefault();
@@ -73,10 +78,10 @@ namespace Unity.Netcode
                 values[p.Position] = p.ParameterType == typeof(RpcParams)
                     ? new RpcParams { Receive = new RpcReceiveParams { SenderClientId = sender } }
                     : next < args.Count ? Codec.To(args[next++], p.ParameterType) : null;
-            delivering = true;
+            delivering = (behaviour, method);
             try { method.Invoke(behaviour, values); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-            finally { delivering = false; }
+            finally { delivering = null; }
         }
     }
 
