@@ -156,6 +156,9 @@ public sealed class Host
         button.Click();
     }
 
+    /// <summary>Text without its rich-text tags, on one line.</summary>
+    internal static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "").Replace("\n", " / ");
+
     /// <summary>What a player would see: the displayed UI, then the world's signs and buttons.</summary>
     public static string Show()
     {
@@ -164,11 +167,11 @@ public sealed class Host
         foreach (var e in Shown())
         {
             if (e.parent != null && printed.Contains(e.parent)) { printed.Add(e); continue; }
-            // A row of labels (a history row, a stats line) prints as one line.
+            // A row of labels (a history row, a character row) prints as one line.
             var cells = e.Children().Where(c => c.IsDisplayed()).ToList();
-            if (cells.Count > 1 && cells.All(c => c is Label && c.GetType() == typeof(Label)))
+            if (cells.Count > 1 && e.GetClasses().Any(c => c.EndsWith("row")) && cells.All(c => c is Label && c.GetType() == typeof(Label)))
             {
-                text.Append("  ").Append(string.Join("  ", cells.Select(c => ((Label)c).text))).Append('\n');
+                text.Append("  ").Append(Plain(string.Join("  ", cells.Select(c => ((Label)c).text)))).Append('\n');
                 printed.Add(e);
                 continue;
             }
@@ -179,7 +182,7 @@ public sealed class Host
                 TextField f => $"{f.label ?? name}: \"{(f.isPasswordField ? new string('*', f.value.Length) : f.value)}\" ({name})",
                 Toggle t => $"[{(t.value ? "x" : " ")}] {t.label} ({name})",
                 Slider s => $"{s.label}: {s.value.ToString("0.00", CultureInfo.InvariantCulture)} ({name})",
-                Label l when l.text.Length > 0 => l.text,
+                Label l when l.text.Length > 0 => Plain(l.text),
                 _ => null,
             };
             if (line != null) text.Append("  ").Append(line).Append('\n');

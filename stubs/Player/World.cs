@@ -5,7 +5,6 @@
  */
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using Casino.Client.World.Controls;
 using TMPro;
 using UnityEngine;
@@ -17,7 +16,7 @@ static class World
 {
     const float Near = 12f, TableNear = 6f;
 
-    static string Plain(string text) => Regex.Replace(text, "<[^>]+>", "").Replace("\n", " / ");
+    static string Plain(string text) => Host.Plain(text);
 
     public static string Describe()
     {

@@ -94,6 +94,9 @@ public class CommonTests
         style[StyleSlot.Hat] = -1;
         Assert.Equal(25, style[StyleSlot.Hat]);
         Assert.Equal("aaaaaaaaaaaaa", PlayerStyle.Parse("A").ToString());
+        foreach (var slot in Enum.GetValues<StyleSlot>()) style[slot] = (int)slot * 2;
+        var back = PlayerStyle.Parse(style.ToString());
+        Assert.All(Enum.GetValues<StyleSlot>(), slot => Assert.Equal((int)slot * 2, back[slot]));
         var id = Guid.NewGuid();
         Assert.Equal(PlayerStyle.For(id).ToString(), PlayerStyle.For(id).ToString());
         Assert.All(Enum.GetValues<StyleSlot>(), slot => Assert.InRange(PlayerStyle.For(id)[slot], 0, 25));

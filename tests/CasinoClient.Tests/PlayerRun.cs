@@ -7,6 +7,7 @@ namespace Casino.Client.Tests;
 public sealed class PlayerRun : IDisposable
 {
     public Host Host { get; } = new() { Output = new StringWriter() };
+    readonly SynchronizationContext? previous = SynchronizationContext.Current;
 
     public PlayerRun(GameServiceFixture service, string prefs)
     {
@@ -51,5 +52,9 @@ public sealed class PlayerRun : IDisposable
         return done();
     }
 
-    public void Dispose() => PlayerLoop.Shutdown();
+    public void Dispose()
+    {
+        PlayerLoop.Shutdown();
+        SynchronizationContext.SetSynchronizationContext(previous);
+    }
 }

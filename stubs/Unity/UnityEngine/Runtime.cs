@@ -145,6 +145,13 @@ namespace UnityEngine
         /// <summary>The player registers objects it built (e.g. CasinoLook) under a path.</summary>
         public static void Register(string path, Object asset) => registered[path] = asset;
 
+        /// <summary>Forgets the registered assets, as the player's end unloads them (they then compare equal to null).</summary>
+        internal static void UnloadRegistered()
+        {
+            foreach (var asset in registered.Values) asset.destroyed = true;
+            registered.Clear();
+        }
+
         public static T Load<T>(string path) where T : Object
         {
             if (registered.TryGetValue(path, out var asset)) return asset as T;
