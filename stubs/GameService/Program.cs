@@ -203,7 +203,7 @@ app.MapPost("/v1/games/tickets/redeem", (HttpContext http, RedeemTicketRequest b
     return new RedeemTicketResponse { UserId = user.Id, Username = user.Name };
 }));
 
-app.MapPost("/v1/games/balance", (HttpContext http, RedeemTicketResponse body) => Internal(http, () =>
+app.MapPost("/v1/games/balance", (HttpContext http, BalanceRequest body) => Internal(http, () =>
     new PlayerBalanceResponse { Balance = store.Get(body.UserId).Balance }));
 
 app.MapPost("/v1/games/presence", (HttpContext http, PresenceReport body) => Internal(http, () =>
@@ -314,3 +314,6 @@ app.Map("/gateway", async (HttpContext http) =>
 });
 
 app.Run();
+
+/// <summary>Body of /v1/games/balance: whose balance.</summary>
+record BalanceRequest(Guid UserId);

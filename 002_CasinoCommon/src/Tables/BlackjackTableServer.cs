@@ -59,8 +59,6 @@ namespace Casino.Common.Tables
         protected override string TableId => table.TableId;
         protected override void Notice(ulong clientId, string message) => table.SendNotice(clientId, message);
 
-        private int SeatCount => Math.Min(rules.SeatCount, table.GetComponentInChildren<TableLook>()?.Seats.Length ?? rules.SeatCount);
-
         private Seat SeatOf(ulong clientId) => seats.Values.FirstOrDefault(s => s.ClientId == clientId && !s.Left);
 
         public void OnSit(ulong clientId)
@@ -72,8 +70,7 @@ namespace Casino.Common.Tables
                 Notice(clientId, "Walk up to the table to sit down.");
                 return;
             }
-            var free = Enumerable.Range(0, SeatCount).Where(n => !seats.ContainsKey(n)).Select(n => (int?)n).FirstOrDefault();
-            if (free is not int number)
+            if (FreeSeat(table, rules.SeatCount, seats.Keys) is not int number)
             {
                 Notice(clientId, "This table is full.");
                 return;

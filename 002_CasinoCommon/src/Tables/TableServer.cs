@@ -5,6 +5,7 @@
  * the main thread that ticks the table.
  */
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Casino.Common.Http;
 using Casino.Shared;
@@ -57,6 +58,15 @@ namespace Casino.Common.Tables
             var offset = at - table.position;
             offset.y = 0;
             return offset.magnitude;
+        }
+
+        /// <summary>The lowest free seat, counting up to the table's chairs and the rules' seats.</summary>
+        protected static int? FreeSeat(Component table, int ruleSeats, ICollection<int> taken)
+        {
+            var chairs = Math.Min(ruleSeats, table.GetComponentInChildren<TableLook>()?.Seats.Length ?? ruleSeats);
+            for (var seat = 0; seat < chairs; seat++)
+                if (!taken.Contains(seat)) return seat;
+            return null;
         }
 
         /// <summary>Opens the round on the first wager; every later caller shares that opening.</summary>
