@@ -27,8 +27,6 @@ namespace Casino.Common
         private float nextPresence;
         private bool stopping;
 
-        public GameServiceClient Service => service;
-
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Boot()
         {

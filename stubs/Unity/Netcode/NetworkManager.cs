@@ -28,7 +28,6 @@ namespace Unity.Netcode
 
         internal readonly Dictionary<ulong, NetworkClient> clients = new();
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => clients;
-        public IReadOnlyList<ulong> ConnectedClientsIds => clients.Keys.ToList();
 
         internal readonly Dictionary<ulong, NetworkObject> spawned = new();
         public IReadOnlyDictionary<ulong, NetworkObject> SpawnedObjects => spawned;
@@ -36,7 +35,6 @@ namespace Unity.Netcode
         internal double timeOffset;
         internal double startTime;
         public NetworkTime ServerTime => new(IsListening ? Time.realtimeSinceStartup - startTime + timeOffset : 0);
-        public NetworkTime LocalTime => ServerTime;
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
@@ -166,12 +164,6 @@ namespace Unity.Netcode
             manager.wire?.SendDespawn(this);
             manager.spawned.Remove(NetworkObjectId);
             DespawnLocal(destroy);
-        }
-
-        public void ChangeOwnership(ulong clientId)
-        {
-            OwnerClientId = clientId;
-            Manager?.wire?.SendSpawn(this);
         }
 
         internal List<NetworkBehaviour> Behaviours() => behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true).ToList();

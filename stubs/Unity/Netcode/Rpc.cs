@@ -105,14 +105,12 @@ namespace Unity.Netcode
                 case FixedString32Bytes v: w.Write((byte)Tag.Fixed32); w.Write(v.ToString()); break;
                 case FixedString64Bytes v: w.Write((byte)Tag.Fixed64); w.Write(v.ToString()); break;
                 case FixedString4096Bytes v: w.Write((byte)Tag.Fixed4096); w.Write(v.ToString()); break;
-                case Vector3 v: w.Write((byte)Tag.Vector3); Write3(w, v); break;
-                case Quaternion q: w.Write((byte)Tag.Quaternion); w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); break;
+                case Vector3 v: w.Write((byte)Tag.Vector3); Write(w, v); break;
+                case Quaternion q: w.Write((byte)Tag.Quaternion); Write(w, q); break;
                 case Enum e: Write(w, Convert.ToInt32(e)); break;
                 default: throw new ArgumentException("Netcode can't send a " + value.GetType().Name);
             }
         }
-
-        static void Write3(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
 
         internal static object Read(BinaryReader r) => (Tag)r.ReadByte() switch
         {
@@ -127,12 +125,12 @@ namespace Unity.Netcode
             Tag.Fixed32 => new FixedString32Bytes(r.ReadString()),
             Tag.Fixed64 => new FixedString64Bytes(r.ReadString()),
             Tag.Fixed4096 => new FixedString4096Bytes(r.ReadString()),
-            Tag.Vector3 => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
-            Tag.Quaternion => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
+            Tag.Vector3 => ReadVector3(r),
+            Tag.Quaternion => ReadQuaternion(r),
             var t => throw new ArgumentException("Unknown value tag " + t),
         };
 
-        internal static void Write(BinaryWriter w, Vector3 v) => Write3(w, v);
+        internal static void Write(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         internal static void Write(BinaryWriter w, Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         internal static Vector3 ReadVector3(BinaryReader r) => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         internal static Quaternion ReadQuaternion(BinaryReader r) => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());

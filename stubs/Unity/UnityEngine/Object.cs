@@ -171,10 +171,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabled_ && !destroyed && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class ScriptableObject : Object
     {
@@ -203,6 +200,4 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute(string tooltip) : Attribute { public string tooltip { get; } = tooltip; }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute(string header) : Attribute { public string header { get; } = header; }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute(float min, float max) : Attribute { public float min { get; } = min; public float max { get; } = max; }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }

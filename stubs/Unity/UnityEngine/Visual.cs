@@ -87,15 +87,12 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
-
-    public class Light : Behaviour { public Color color = Color.white; public float intensity = 1; public float range = 10; }
 
     public class AudioClip : Object
     {
@@ -121,12 +118,9 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
     }
 
-    public class AudioListener : Behaviour { }
-
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> parameters = new();
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public static int StringToHash(string name) => name.GetHashCode();
         public void SetFloat(int id, float value) => parameters[id.ToString()] = value;
         public void SetBool(int id, bool value) => parameters[id.ToString()] = value;
@@ -136,8 +130,6 @@ namespace UnityEngine
         public void SetTrigger(string name) => parameters[name] = true;
         public void SetInteger(string name, int value) => parameters[name] = value;
     }
-
-    public class RuntimeAnimatorController : Object { }
 
     public class ParticleSystem : Component
     {
