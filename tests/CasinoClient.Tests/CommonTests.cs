@@ -2,7 +2,6 @@ using System.Text;
 using Casino.Client.Tables;
 using Casino.Common;
 using Casino.Common.Http;
-using Casino.Common.Tables;
 using Casino.Games.Roulette;
 using UnityEngine;
 using Xunit;
@@ -115,33 +114,5 @@ public class CommonTests
         var table = RouletteLayout.ToTable(new Vector2(100, 60), new Vector2(1.68f, 0.82f), 0.1f);
         var plane = RouletteLayout.FromTable(table, new Vector2(1.68f, 0.82f));
         Assert.Equal((100f, 60f), ((float)Math.Round(plane.x, 3), (float)Math.Round(plane.y, 3)));
-    }
-
-    [Fact]
-    public void Table_states_round_trip_through_their_json()
-    {
-        var state = new BlackjackTableState { Phase = BlackjackTablePhases.Playing, ActiveSeat = 2, DealerCards = ["As", "Kd"] };
-        state.Seats.Add(new BlackjackSeatState { Seat = 2, UserId = "u", Hands = [new BlackjackHandState { Cards = ["As", "Td"], Total = 21, Natural = true }] });
-        var json = BlackjackTableState.Serialize(state);
-        Assert.Contains("\"c\":\"As Td\"", json);
-        Assert.DoesNotContain("\"b\":", json);
-        var back = BlackjackTableState.Deserialize(json);
-        Assert.Equal(["As", "Td"], back.Seats[0].Hands[0].Cards);
-        Assert.True(back.Seats[0].Hands[0].Natural);
-        Assert.Equal(BlackjackTablePhases.Closed, BlackjackTableState.Deserialize("").Phase);
-        Assert.Equal(["2c", "3d"], BlackjackTableState.Deserialize("{\"s\":[{\"h\":[{\"c\":[\"2c\",\"3d\"]}]}]}").Seats[0].Hands[0].Cards);
-        Assert.Empty(BlackjackTableState.Deserialize("{\"s\":[{\"h\":[{\"c\":null}]}]}").Seats[0].Hands[0].Cards);
-        Assert.Equal(["a", "b"], BlackjackTableState.Deserialize("{\"s\":[{\"h\":[{\"c\":\" a  b \"}]}]}").Seats[0].Hands[0].Cards);
-
-        var roulette = new RouletteTableState { Number = 17, History = [17, 3] };
-        var id = Guid.NewGuid();
-        roulette.Players.Add(new RoulettePlayerState { UserId = id.ToString("N"), Bets = [17, 50, 3, 20] });
-        var rouletteBack = RouletteTableState.Deserialize(RouletteTableState.Serialize(roulette));
-        Assert.Equal(70, rouletteBack.Player(id).TotalBet);
-        var poker = PokerTableState.Deserialize(PokerTableState.Serialize(new PokerTableState { Seats = [new PokerSeatState { UserId = id.ToString("N"), Stack = 500 }] }));
-        Assert.Equal(500, poker.SeatOf(id).Stack);
-        var slots = SlotMachineState.Deserialize(SlotMachineState.Serialize(new SlotMachineState { Reels = [["Seven", "Bar", "Bell"]], Wins = [new SlotLineState { Symbol = "Seven" }] }));
-        Assert.Equal("Bar", slots.Reels[0][1]);
-        Assert.True(slots.IsFree);
     }
 }

@@ -41,7 +41,8 @@ public sealed class TableRig : IDisposable
     /// <summary>Every notice a client's table copy raised, with the copy's manager.</summary>
     public readonly List<(NetworkManager Manager, string Text)> Notices = [];
 
-    public TableRig(GameServiceFixture service)
+    /// <param name="dedicated">The program's own DedicatedServer starts the server and spawns the casino's tables, ticked by their own clock.</param>
+    public TableRig(GameServiceFixture service, bool dedicated = false)
     {
         this.service = service;
         SynchronizationContext.SetSynchronizationContext(PlayerLoop.Context);
@@ -54,6 +55,19 @@ public sealed class TableRig : IDisposable
 
         Server = Manager("server");
         Bank = new GameServiceClient(new UnityWebRequestTransport(service.Url), GameServiceFixture.ServiceKey);
+        BlackjackTable.Notice += OnNotice;
+        SlotMachine.Notice += OnNotice;
+        RouletteTable.Notice += OnNotice;
+        PokerTable.Notice += OnNotice;
+        if (dedicated)
+        {
+            Environment.SetEnvironmentVariable("CASINO_API_URL", service.Url);
+            Environment.SetEnvironmentVariable("CASINO_SERVICE_KEY", GameServiceFixture.ServiceKey);
+            Environment.SetEnvironmentVariable("CASINO_PORT", port.ToString());
+            new GameObject("CasinoServer").AddComponent<DedicatedServer>();
+            Frames(() => Server.IsListening);
+            return;
+        }
         var gate = new JoinGate(Bank, () => 0.5f);
         Server.ConnectionApprovalCallback = gate.Approve;
         CasinoPlayer.ServerIdentityLookup = gate.Lookup;
@@ -61,10 +75,6 @@ public sealed class TableRig : IDisposable
         SlotMachine.ServerFactory = t => Made(new SlotMachineServer(t, Bank, gate.Lookup));
         RouletteTable.ServerFactory = t => Made(new RouletteTableServer(t, Bank, gate.Lookup));
         PokerTable.ServerFactory = t => Made(new PokerTableServer(t, Bank, gate.Lookup));
-        BlackjackTable.Notice += OnNotice;
-        SlotMachine.Notice += OnNotice;
-        RouletteTable.Notice += OnNotice;
-        PokerTable.Notice += OnNotice;
         ((UnityTransport)Server.NetworkConfig.NetworkTransport).SetConnectionData(true, "127.0.0.1", port, "127.0.0.1");
         Assert(Server.StartServer(), "the server did not start");
     }

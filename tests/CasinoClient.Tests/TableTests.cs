@@ -45,6 +45,8 @@ public class TableTests(GameServiceFixture service)
         Assert.Equal("You don't have enough credits for that.", rig.NoticesFor(bob)[1]);
         ana.Copy<BlackjackTable>().RequestBet(100);
         bob.Copy<BlackjackTable>().RequestBet(40);
+        BlackjackTableState? stepped = null;
+        ana.Copy<BlackjackTable>().StateChanged += t => stepped ??= t.State.Phase == BlackjackTablePhases.Results ? t.State : null;
         rig.Frames(() => ana.Copy<BlackjackTable>().State.Seats.All(s => s.Bet > 0));
         Assert.Equal(9_900, ana.Balance);
 
@@ -72,6 +74,9 @@ public class TableTests(GameServiceFixture service)
         state = ana.Copy<BlackjackTable>().State;
         var anaSeat = state.Seats.First(s => s.UserId == ana.UserId.ToString("N"));
         Assert.Equal(anaSeat.Hands.Sum(h => h.Payout) - anaSeat.Hands.Sum(h => h.Stake), anaSeat.Net);
+        // the step into results, which the view reacts to, already carries the settled figures
+        var stepSeat = stepped!.Seats.First(s => s.Seat == anaSeat.Seat);
+        Assert.Equal((anaSeat.Net, string.Join(" ", anaSeat.Hands.Select(h => h.Outcome))), (stepSeat.Net, string.Join(" ", stepSeat.Hands.Select(h => h.Outcome))));
         Assert.Equal(10_000 + anaSeat.Net, ana.Balance);
         Assert.Equal(state.DealerTotal, BlackjackScoring.Evaluate(state.DealerCards.Select(Casino.Games.Cards.Card.Parse).ToList()).Total);
         var history = TableRig.Off(() => ana.Api.GetWalletHistoryAsync()).Entries;
@@ -186,8 +191,45 @@ public class TableTests(GameServiceFixture service)
         rig.Frames(() => ana.Copy<PokerTable>().State.Phase == PokerTablePhases.Results && ana.Copy<PokerTable>().State.Seats.Any(s => s.Net != 0));
         var results = ana.Copy<PokerTable>().State;
         Assert.True(results.Seats.Single(s => s.UserId == second.UserId.ToString("N")).Folded);
+        Assert.Equal(Casino.Games.Poker.PokerRules.Default.StackFor(10_000) + 20, results.Seats.Single(s => s.UserId == first.UserId.ToString("N")).Stack);
         Assert.Equal(10_000 + 20, first.Balance);
         Assert.Equal(10_000 - 20, second.Balance);
         Assert.Contains(TableRig.Off(() => second.Api.GetWalletHistoryAsync()).Entries, e => e.Type == "POKER_BET" && e.Amount == -20);
+    }
+
+    /// <summary>A new player, through the program's own dedicated server, seated at its roulette table.</summary>
+    static TableRig.Player SeatedAtRoulette(TableRig rig, string stem)
+    {
+        var player = rig.Join(stem);
+        rig.Walk(player, Casino.Common.CasinoWorld.RouletteTables[0].Position);
+        player.Copy<RouletteTable>().RequestSit();
+        rig.Frames(() => player.Copy<RouletteTable>().IsSeated(player.UserId));
+        return player;
+    }
+
+    [Fact]
+    public void Dedicated_server_reports_a_seated_player_to_friends_as_at_that_table()
+    {
+        using var rig = new TableRig(service, dedicated: true);
+        var ana = SeatedAtRoulette(rig, "pra");
+        var bob = service.NewClient();
+        TableRig.Off(() => bob.RegisterAsync(GameServiceFixture.Name("prb"), "password1"));
+        TableRig.Off(() => bob.SendFriendRequestAsync(ana.Name));
+        TableRig.Off(async () => { await ana.Api.AcceptFriendAsync(bob.Session.UserId); return 0; });
+        var heartbeat = Time.unscaledTime + PresenceRules.HeartbeatSeconds;
+        rig.Frames(() => Time.unscaledTime > heartbeat && TableRig.Off(() => bob.GetFriendsAsync()).Friends.Single() is { Online: true, TableName: "Roulette" }, 30);
+    }
+
+    [Fact]
+    public void Stopping_the_dedicated_server_refunds_a_stake_still_down()
+    {
+        using var rig = new TableRig(service, dedicated: true);
+        var ana = SeatedAtRoulette(rig, "stp");
+        ana.Copy<RouletteTable>().RequestBet(RouletteSpot.Get("red").Index, 100);
+        rig.Frames(() => ana.Copy<RouletteTable>().State.Player(ana.UserId)?.TotalBet == 100);
+        Assert.Equal(9_900, ana.Balance);
+        Application.Quit();
+        rig.Frames(() => Application.isQuitting);
+        Assert.Equal(10_000, ana.Balance);
     }
 }

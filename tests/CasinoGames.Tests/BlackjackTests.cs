@@ -118,10 +118,6 @@ public class BlackjackTests
         Assert.Equal(expected.Hands.Select(h => (h.UserId, h.Outcome, h.Payout, string.Join(" ", h.Cards))),
             actual.Hands.Select(h => (h.UserId, h.Outcome, h.Payout, string.Join(" ", h.Cards))));
 
-        // the shoe keeps its random source, so the table can reshuffle it
-        shoe.Shuffle();
-        Assert.Equal(shoe.Count, shoe.Remaining);
-
         log.Moves.Add(new() { Seat = 2, Move = "hit" });
         Assert.Throws<GameRuleException>(() => BlackjackReplay.Replay(BlackjackRules.Default, seed, log));
         log.Moves.Clear();

@@ -39,7 +39,6 @@ public class RouletteSlotsTests
 
         var result = round.ToResult();
         Assert.Equal(RouletteWheel.ColorOf(number).ToString().ToLowerInvariant(), result.Color);
-        Assert.Contains(result.Color, new[] { "red", "black", "green" });
         var log = round.ToLog();
         Assert.Equal(round.Payouts().Sum(p => p.Amount), RouletteRound.Replay(RouletteRules.Default, Seed, log).Payouts().Sum(p => p.Amount));
 

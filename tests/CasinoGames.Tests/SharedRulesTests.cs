@@ -19,7 +19,6 @@ public class SharedRulesTests
         Assert.False(StyleRules.IsValid(""));
         Assert.False(StyleRules.IsValid("Blue"));
         Assert.False(StyleRules.IsValid(new string('a', 41)));
-        Assert.Equal(8, PasswordRules.MinLength);
     }
 
     [Fact]

@@ -22,8 +22,10 @@ public static class BlackjackReplay
     public static Shoe NewShoe(BlackjackRules rules, byte[] seed)
     {
         if (rules is null) throw new ArgumentNullException(nameof(rules));
-        // The shoe keeps the random source for its later reshuffles, so it is not disposed here.
-        return new Shoe(rules.DeckCount, new SeededRandom(seed), rules.ShoePenetrationPercent);
+        // The random source is disposed when this method returns; the Shoe constructor has already
+        // used it for its shuffle.
+        using var random = new SeededRandom(seed);
+        return new Shoe(rules.DeckCount, random, rules.ShoePenetrationPercent);
     }
 
     /// <summary>

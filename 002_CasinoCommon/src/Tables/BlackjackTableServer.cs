@@ -260,7 +260,6 @@ namespace Casino.Common.Tables
             settling = true;
             phase = BlackjackTablePhases.Results;
             deadline = 0;
-            Publish();
             var payouts = round.Results.Select(r => (r.Seat, r.Payout)).Concat(round.Seats.Select(s => (Seat: s.Number, Payout: s.InsurancePayout)))
                 .GroupBy(p => p.Seat).ToDictionary(g => g.Key, g => g.Sum(p => p.Payout));
             var stakes = round.Results.Select(r => (r.Seat, r.Stake)).Concat(round.Seats.Select(s => (Seat: s.Number, Stake: s.Insurance)))

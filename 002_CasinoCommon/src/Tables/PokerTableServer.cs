@@ -141,8 +141,10 @@ namespace Casino.Common.Tables
                 if (stack >= rules.BigBlind) playing.Add((seat.Number, seat.Player.UserId, stack));
                 else Notice(seat.ClientId, $"You need at least {rules.BigBlind} credits to play a hand.");
             }
-            playing.RemoveAll(p => !seats.TryGetValue(p.Seat, out var s) || s.Left);
-            if (playing.Count < 2 || !await EnsureRoundAsync())
+            var opened = playing.Count >= 2 && await EnsureRoundAsync();
+            // Whoever got up or dropped during the awaits is not dealt in.
+            playing.RemoveAll(p => !seats.TryGetValue(p.Seat, out var s) || s.Left || s.Player.UserId != p.UserId);
+            if (!opened || playing.Count < 2)
             {
                 busy = false;
                 phase = PokerTablePhases.Waiting;
@@ -232,7 +234,9 @@ namespace Casino.Common.Tables
                 {
                     Seat = seat.Number, UserId = seat.Player.UserId.ToString("N"), Username = seat.Player.Username,
                     Away = seat.Left, InHand = player != null, Folded = player?.Folded ?? false,
-                    Stack = player?.Stack ?? 0, Bet = phase == PokerTablePhases.Results ? 0 : player?.Bet ?? 0,
+                    // At the results the stack is the settled one: what the seat brought, plus what it won or lost.
+                    Stack = phase == PokerTablePhases.Results ? (player?.StartStack ?? 0) + seat.Net : player?.Stack ?? 0,
+                    Bet = phase == PokerTablePhases.Results ? 0 : player?.Bet ?? 0,
                     Net = seat.Net, LastMove = player?.LastMove?.ToString() ?? "",
                     Cards = shown && player is { Folded: false } ? player.HoleCards.Select(c => c.ToString()).ToList() : new List<string>(),
                     HandName = shown && player is { Folded: false, Hand: not null } ? player.Hand.Name : "",

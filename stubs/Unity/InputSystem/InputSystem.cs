@@ -142,7 +142,6 @@ namespace UnityEngine.InputSystem
         }
 
         public bool IsPressed() => enabled && Current().sqrMagnitude > 0.25f;
-        public bool WasPressedThisFrame() => enabled && bindings.Count > 0 && triggered;
         public bool triggered { get; private set; }
 
         public void Enable() { if (!enabled) { enabled = true; Enabled.Add(this); wasActive = IsPressed(); } }

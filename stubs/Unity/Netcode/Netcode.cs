@@ -119,7 +119,6 @@ namespace Unity.Netcode
     {
         public bool Approved;
         public bool CreatePlayerObject;
-        public uint? PlayerPrefabHash;
         public Vector3? Position;
         public Quaternion? Rotation;
         public bool Pending;
@@ -166,7 +165,6 @@ namespace Unity.Netcode
     {
         public RpcAttribute(SendTo target) { Target = target; }
         public SendTo Target { get; }
-        public bool RequireOwnership;
     }
 
     public enum RpcTargetUse { Temp, Persistent }

@@ -89,8 +89,6 @@ namespace Unity.Netcode
             ShutdownNow();
         }
 
-        public void DisconnectClient(ulong clientId, string reason = null) => wire?.Disconnect(clientId, reason);
-
         UnityTransport Transport => NetworkConfig.NetworkTransport as UnityTransport ?? GetComponent<UnityTransport>();
 
         void ResetState()
@@ -144,9 +142,6 @@ namespace Unity.Netcode
 
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) =>
             ServerSpawn(NetworkManager.Singleton, clientId, isPlayer: false);
-
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) =>
-            ServerSpawn(NetworkManager.Singleton, clientId, isPlayer: true);
 
         internal void ServerSpawn(NetworkManager manager, ulong clientId, bool isPlayer)
         {

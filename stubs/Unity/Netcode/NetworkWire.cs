@@ -163,14 +163,6 @@ namespace Unity.Netcode
             else foreach (var id in targets) ToClient(id, Kind.Rpc, Body);
         }
 
-        internal void Disconnect(ulong clientId, string reason)
-        {
-            var peer = peers.Values.FirstOrDefault(p => p.ClientId == clientId);
-            if (peer == null) return;
-            Send(peer.EndPoint, Kind.Disconnect, w => w.Write(reason ?? ""));
-            Drop(peer);
-        }
-
         internal void Close()
         {
             if (server) foreach (var peer in peers.Values.Where(p => p.Approved)) Send(peer.EndPoint, Kind.Disconnect, w => w.Write(""));

@@ -105,8 +105,6 @@ namespace UnityEngine.UIElements
             return container;
         }
 
-        public TemplateContainer CloneTree() => Instantiate();
-
         static readonly Dictionary<string, Func<VisualElement>> Tags = new()
         {
             ["VisualElement"] = () => new VisualElement(),

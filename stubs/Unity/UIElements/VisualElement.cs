@@ -351,7 +351,6 @@ namespace UnityEngine.UIElements
         readonly VisualElement content = new() { name = "unity-content-container" };
         public ScrollView() { children.Add(content); content.parent = this; }
         public override VisualElement contentContainer => content;
-        public void ScrollTo(VisualElement child) { }
     }
 
     // ---------------------------------------------------------------- events

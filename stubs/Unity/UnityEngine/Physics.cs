@@ -82,14 +82,6 @@ namespace UnityEngine
             return n;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(ray, 0, maxDistance, layerMask, queryTriggerInteraction);
-            hit = hits.FirstOrDefault();
-            return hits.Length > 0;
-        }
-
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(new Ray(origin, direction), radius, out hit, maxDistance, layerMask, queryTriggerInteraction);
@@ -111,9 +103,6 @@ namespace UnityEngine
         public float height { get; set; } = 2;
         public float radius { get; set; } = 0.5f;
         public Vector3 center { get; set; }
-        public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45;
-        public float skinWidth { get; set; } = 0.08f;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
 
@@ -136,16 +125,13 @@ namespace UnityEngine
     {
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000;
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; }
-        public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public float depth { get; set; }
         public int pixelWidth => targetTexture?.width ?? Screen.width;
         public int pixelHeight => targetTexture?.height ?? Screen.height;
-        public float aspect => (float)pixelWidth / pixelHeight;
 
         float Focal => pixelHeight / 2f / MathF.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
 

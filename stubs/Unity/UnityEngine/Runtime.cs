@@ -58,7 +58,6 @@ namespace UnityEngine
                 if (!ask()) return;
             isQuitting = true;
         }
-        public static int targetFrameRate { get; set; } = -1;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -110,7 +109,6 @@ namespace UnityEngine
             Save();
         }
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Change(key, null);
         public static void SetString(string key, string value) => Change(key, value ?? "");
         public static void SetInt(string key, int value) => SetString(key, value.ToString());

@@ -17,7 +17,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> n) => normals = new List<Vector3>(n);
         public void SetTriangles(List<int> t, int submesh) => triangles = new List<int>(t);
         public void RecalculateBounds() { }
-        public void RecalculateNormals() { }
     }
 
     public struct Bounds
@@ -128,7 +127,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => parameters[name] = value;
         public void SetBool(string name, bool value) => parameters[name] = value;
         public void SetTrigger(string name) => parameters[name] = true;
-        public void SetInteger(string name, int value) => parameters[name] = value;
     }
 
     public class ParticleSystem : Component
