@@ -235,8 +235,7 @@ namespace Casino.Common.Tables
                     Seat = seat.Number, UserId = seat.Player.UserId.ToString("N"), Username = seat.Player.Username,
                     Away = seat.Left, InHand = player != null, Folded = player?.Folded ?? false,
                     // At the results the stack is the settled one: what the seat brought, plus what it won or lost.
-                    Stack = phase == PokerTablePhases.Results ? (player?.StartStack ?? 0) + seat.Net : player?.Stack ?? 0,
-                    Bet = phase == PokerTablePhases.Results ? 0 : player?.Bet ?? 0,
+                    Stack = phase == PokerTablePhases.Results ? (player?.StartStack ?? 0) + seat.Net : player?.Stack ?? 0, Bet = phase == PokerTablePhases.Results ? 0 : player?.Bet ?? 0,
                     Net = seat.Net, LastMove = player?.LastMove?.ToString() ?? "",
                     Cards = shown && player is { Folded: false } ? player.HoleCards.Select(c => c.ToString()).ToList() : new List<string>(),
                     HandName = shown && player is { Folded: false, Hand: not null } ? player.Hand.Name : "",

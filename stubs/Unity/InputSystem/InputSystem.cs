@@ -142,7 +142,6 @@ namespace UnityEngine.InputSystem
         }
 
         public bool IsPressed() => enabled && Current().sqrMagnitude > 0.25f;
-        public bool triggered { get; private set; }
 
         public void Enable() { if (!enabled) { enabled = true; Enabled.Add(this); wasActive = IsPressed(); } }
         public void Disable() { enabled = false; Enabled.Remove(this); wasActive = false; }
@@ -152,7 +151,7 @@ namespace UnityEngine.InputSystem
         internal void Evaluate()
         {
             var active = IsPressed() || (type != InputActionType.Button && Current() != Vector2.zero);
-            triggered = active && !wasActive;
+            var triggered = active && !wasActive;
             var ctx = new CallbackContext(this);
             if (triggered) { started?.Invoke(ctx); performed?.Invoke(ctx); }
             else if (active && type != InputActionType.Button) performed?.Invoke(ctx);
