@@ -118,6 +118,17 @@ public class ApiClientTests
         Assert.False(api.IsSignedIn);
         Assert.Equal("POST /auth/logout", transport.Paths.Last());
         Assert.Contains("r1", transport.Sent[^1].JsonBody);
+
+        // the answer to a refresh still out at logout does not sign back in
+        var late = new TaskCompletionSource<ApiResponse>();
+        transport.Answer = r => r.Path == "/auth/refresh" ? late.Task : Task.FromResult(new ApiResponse(200, "{}"));
+        store.Save("r1");
+        var resuming = api.TryResumeAsync();
+        await api.LogoutAsync();
+        late.SetResult(Auth("a2", "r2", TimeSpan.FromHours(1)));
+        Assert.False(await resuming);
+        Assert.False(api.IsSignedIn);
+        Assert.Null(store.Load());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text;
 using Casino.Client.Tables;
+using Casino.Client.World;
 using Casino.Common;
 using Casino.Common.Http;
 using Casino.Games.Roulette;
@@ -99,6 +100,14 @@ public class CommonTests
         var id = Guid.NewGuid();
         Assert.Equal(PlayerStyle.For(id).ToString(), PlayerStyle.For(id).ToString());
         Assert.All(Enum.GetValues<StyleSlot>(), slot => Assert.InRange(PlayerStyle.For(id)[slot], 0, 25));
+
+        // worn, a costume that hides clothes and hair leaves off the chosen top and hair
+        AvatarModel.Option Part(bool costume = false) => new() { HidesClothes = costume, HidesHair = costume, Parts = [new GameObject().AddComponent<MeshRenderer>()] };
+        var (hair, top, suit) = (Part(), Part(), Part(true));
+        var model = new GameObject("Avatar").AddComponent<AvatarModel>();
+        model.Slots = [new() { Kind = StyleSlot.Hair, Options = [hair] }, new() { Kind = StyleSlot.Top, Options = [top] }, new() { Kind = StyleSlot.Hat, Options = [suit] }];
+        model.Wear(style);
+        Assert.Equal([false, false, true], new[] { hair, top, suit }.Select(o => o.Parts[0].enabled));
     }
 
     [Fact]

@@ -269,9 +269,13 @@ namespace Casino.Common.Tables
         private void ReadState()
         {
             // The host already holds the server model; re-deserializing it would only
-            // hand out a second object the widgets are not watching.
+            // hand out a second object the widgets are not watching, so the host's own view is
+            // only told that it changed.
             if (IsServer)
+            {
+                StateChanged?.Invoke(this);
                 return;
+            }
 
             // A failed parse leaves the previous state in place and skips StateChanged, so
             // listeners never receive a partly read round.
@@ -285,8 +289,6 @@ namespace Casino.Common.Tables
                 return;
             }
 
-            // Reached only off the server, because ReadState returns early there. StateChanged
-            // therefore fires only on clients.
             StateChanged?.Invoke(this);
         }
     }

@@ -63,6 +63,11 @@ namespace Casino.Client.Api
         private Task<AuthResponse> refreshInFlight;
 
         /// <summary>
+        /// Counts the sessions ended, so a refresh that returns after a logout is not taken up.
+        /// </summary>
+        private int sessionsEnded;
+
+        /// <summary>
         /// Whether the refresh token is kept in the token store so that
         /// <see cref="TryResumeAsync"/> can pick the session up after a restart.
         /// </summary>
@@ -346,8 +351,14 @@ namespace Casino.Client.Api
         {
             // Uses no cancellation token, so one caller cancelling cannot abort a refresh that
             // other callers have joined.
+            var ended = sessionsEnded;
             var response = await transport.SendAsync(new ApiRequest("POST", "/auth/refresh",
                 ApiJson.Serialize(new RefreshRequest { RefreshToken = refreshToken })), default);
+            // A logout while the refresh was on the network stands; its answer is dropped.
+            if (ended != sessionsEnded)
+            {
+                throw NotSignedIn();
+            }
 
             try
             {
@@ -402,6 +413,7 @@ namespace Casino.Client.Api
             // while already signed out, only clear the store.
             var wasSignedIn = IsSignedIn;
             Session = null;
+            sessionsEnded++;
             tokenStore.Clear();
             if (wasSignedIn)
             {

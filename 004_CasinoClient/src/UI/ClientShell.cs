@@ -171,9 +171,9 @@ namespace Casino.Client.UI
             cameraKey.performed += _ => { if (!friendsPanel.IsTyping) CameraSettings.Toggle(); };   // typing "v" in chat isn't a camera switch
             friendsKey = new InputAction("Friends", InputActionType.Button);
             friendsKey.AddBinding("<Keyboard>/f");
-            // F is ignored while the pause menu is open or chat has focus. After toggling,
-            // ApplyInputMode frees or relocks the cursor to match the panel.
-            friendsKey.performed += _ => { if (!menuOpen && !friendsPanel.IsTyping) { friendsPanel.Toggle(); ApplyInputMode(); } };
+            // F is ignored while the pause menu or the character panel is open or chat has focus.
+            // After toggling, ApplyInputMode frees or relocks the cursor to match the panel.
+            friendsKey.performed += _ => { if (!menuOpen && !characterPanel.IsOpen && !friendsPanel.IsTyping) { friendsPanel.Toggle(); ApplyInputMode(); } };
             // CameraSettings is static, so OnDestroy removes this handler; otherwise the static
             // event would keep calling into the destroyed component.
             CameraSettings.Changed += OnCameraModeChanged;

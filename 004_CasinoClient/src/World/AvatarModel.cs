@@ -137,14 +137,18 @@ namespace Casino.Client.World
             Option accessory = Chosen(style, StyleSlot.Extra);
             Option top = Chosen(style, StyleSlot.Top);
             Option costume = Chosen(style, StyleSlot.Hat);
+            // A costume flagged HidesClothes is worn without a separate top.
+            if (costume != null && costume.HidesClothes)
+            {
+                top = null;
+            }
 
             Show(Chosen(style, StyleSlot.Face), true);
             Show(accessory, true);
             Show(top, true);
             Show(costume, true);
 
-            // A costume flagged HidesClothes drops bottoms and shoes; the top is already shown
-            // regardless.
+            // A costume flagged HidesClothes drops bottoms and shoes too.
             if (costume == null || !costume.HidesClothes)
             {
                 Show(Chosen(style, StyleSlot.Bottom), true);
@@ -154,13 +158,14 @@ namespace Casino.Client.World
             // Hair that fits under the hat: the hat fits down on it.
             if (top != null && top.HairUnderneath != null)
             {
-                // Only the chosen top's flags are consulted for hair; a hat with HairUnderneath
+                // Only the chosen top's HairUnderneath is consulted; a hat with HairUnderneath
                 // shows that instead of the chosen hair, whatever HidesHair says.
                 top.HairUnderneath.enabled = true;
             }
-            else if (top == null || !top.HidesHair)
+            else if ((top == null || !top.HidesHair) && (costume == null || !costume.HidesHair))
             {
-                // Without a top, or with one that leaves hair free, the chosen hair is shown.
+                // Without a top or costume, or with ones that leave hair free, the chosen hair is
+                // shown.
                 Show(Chosen(style, StyleSlot.Hair), true);
             }
 

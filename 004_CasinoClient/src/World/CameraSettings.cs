@@ -40,7 +40,7 @@ namespace Casino.Client.World
             set
             {
                 // Setting the same mode neither saves nor raises Changed.
-                if (mode == value)
+                if (Mode == value)
                 {
                     return;
                 }

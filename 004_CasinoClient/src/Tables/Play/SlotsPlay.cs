@@ -198,8 +198,9 @@ public sealed class SlotsPlay : TablePlay<SlotMachine>
     private void OnNotice(SlotMachine machine, string text)
     {
         ShowNotice(text);
-        // A notice arriving while a spin is pending is treated as the end of that spin.
-        if (waiting)
+        // A notice from this machine arriving while a spin is pending is treated as the end of
+        // that spin.
+        if (waiting && machine == Table)
             GiveUpSpin();
         else
             RefreshBalance();

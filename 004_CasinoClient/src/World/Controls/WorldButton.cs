@@ -91,7 +91,7 @@ public sealed class WorldButton : MonoBehaviour
         TakenBack();
     }
 
-    private void OnDisable() => hovered = false;
+    private void OnDisable() => SetHovered(false, PointerPosition);
 
     private void Update()
     {
