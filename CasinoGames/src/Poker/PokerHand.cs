@@ -6,7 +6,7 @@
  * is decided, and then Finish scores the hands and pays every pot that PotCalculator carves out.
  * Replay rebuilds a hand by feeding logged moves through the same Act checks.
  */
-using C = Casino.Games.Cards.Card;
+using Casino.Games.Cards;
 
 namespace Casino.Games.Poker;
 
@@ -27,7 +27,7 @@ public sealed class PokerHand
 	/// Holds all five community cards from the deal onward; Board exposes only the prefix for the
 	/// current street, while Finish always scores with all five.
 	/// </summary>
-	readonly C[] _board = new C[5];
+	readonly Card[] _board = new Card[5];
 	/// <summary>
 	/// Holds only moves that passed Act's checks, in play order, so ToLog can hand them to Replay.
 	/// </summary>
@@ -100,7 +100,7 @@ public sealed class PokerHand
 	public int BigBlindSeat { get; }
 	public IReadOnlyList<PokerPlayer> Players => _players;
 	public PokerStreet Street { get; private set; }
-	public IReadOnlyList<C> Board => _board.Take(BoardCount(Street)).ToList();
+	public IReadOnlyList<Card> Board => _board.Take(BoardCount(Street)).ToList();
 	/// <summary>Every pot the finished hand settled, with its winners.</summary>
 	public IReadOnlyList<PokerPotPayout> Pots { get; private set; } = [];
 
@@ -251,7 +251,7 @@ public sealed class PokerHand
 			var winners = contenders.Where(p => (p.Hand?.Rank ?? 0) == best).ToList();
 			// E.g. 50 chips split among three winners gives 16 each with 2 left over, so the first
 			// two winners in seat order get 17.
-			var each = (long)Math.DivRem(pot.Amount, winners.Count, out var odd);   // chips that don't split go left of the button
+			var each = Math.DivRem(pot.Amount, winners.Count, out var odd);   // chips that don't split go left of the button
 			var shares = winners.Select((p, i) => (Player: p, Amount: each + (i < odd ? 1 : 0))).ToList();
 			foreach (var s in shares) s.Player.Payout += s.Amount;
 			pots.Add(new(pot, shares));
@@ -311,12 +311,12 @@ public sealed class PokerHand
 			{
 				Amount = p.Pot.Amount,
 				Contested = p.Pot.Contested,
-				Winners = p.Winners.Select(w => new Shared.Contracts.PlayerPayout { UserId = w.Item1.UserId, Amount = w.Item2 }).ToList(),
+				Winners = p.Winners.Select(w => new Shared.Contracts.PlayerPayout { UserId = w.Player.UserId, Amount = w.Amount }).ToList(),
 			}).ToList(),
 		};
 	}
 
-	static List<string> Codes(IEnumerable<C> cards) => cards.Select(c => c.ToString()).ToList();
+	static List<string> Codes(IEnumerable<Card> cards) => cards.Select(c => c.ToString()).ToList();
 
 	/// <summary>Rebuilds a finished hand from its seed and move log. Throws if the log doesn't play out to the end.</summary>
 	public static PokerHand Replay(PokerRules rules, byte[] seed, Shared.Contracts.PokerHandLog log)

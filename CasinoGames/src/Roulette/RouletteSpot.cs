@@ -109,11 +109,10 @@ public sealed class RouletteSpot
         // The bets made on the outside of the table
         for (var third = 1; third <= 3; third++)
         {
-            var t = third;
             // Column 1 is 1, 4, 7 … 34 and dozen 2 is 13 to 24. Both, like every named bet, are
             // tested only against 1 to 36, so no outside bet covers zero.
-            AddNamed($"column{third}", RouletteBetKind.Column, n => (n - 1) % 3 == t - 1);
-            AddNamed($"dozen{third}", RouletteBetKind.Dozen, n => (n - 1) / 12 == t - 1);
+            AddNamed($"column{third}", RouletteBetKind.Column, n => (n - 1) % 3 == third - 1);
+            AddNamed($"dozen{third}", RouletteBetKind.Dozen, n => (n - 1) / 12 == third - 1);
         }
         AddNamed("low", RouletteBetKind.EvenMoney, n => n <= 18);
         AddNamed("even", RouletteBetKind.EvenMoney, n => n % 2 == 0);

@@ -135,8 +135,7 @@ public sealed class SlotsSpin
             if (stops[reel] < 0 || stops[reel] >= table.Count)
                 throw new GameRuleException($"Reel {reel + 1} has no stop {stops[reel]} (0–{table.Count - 1}).");
 
-            // The array length 3 equals RowCount.
-            window[reel] = new SlotSymbol[3];
+            window[reel] = new SlotSymbol[SlotsRules.RowCount];
             for (var row = 0; row < SlotsRules.RowCount; row++)
                 window[reel][row] = table[(stops[reel] + row - 1 + table.Count) % table.Count];
         }

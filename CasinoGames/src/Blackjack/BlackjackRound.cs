@@ -210,8 +210,6 @@ public sealed class BlackjackRound
     public void Split(int seat)
     {
         BlackjackHand hand = RequireAction(seat, BlackjackActions.Split);
-        BlackjackSeat s = _activeSeat!;
-
         // Whether the pair is aces is read from the first card; CanSplit has already ensured both
         // cards count the same.
         var splittingAces = hand.Cards[0].Rank == Rank.Ace;
@@ -224,7 +222,7 @@ public sealed class BlackjackRound
 
         // Inserted directly after the current hand, so the two halves are played in order before
         // any later hand of the seat.
-        s.HandList.Insert(_activeHandIndex + 1, second);
+        _activeSeat!.HandList.Insert(_activeHandIndex + 1, second);
         // AdvanceTurn finds the current hand, now holding one card, deals its second card, and
         // makes it active again unless it finishes at once.
         AdvanceTurn();
