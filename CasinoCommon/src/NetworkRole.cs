@@ -39,7 +39,7 @@ namespace Casino.Common
         /// Runs at subsystem registration, before scenes load, so an editor play session without a
         /// domain reload detects the role again instead of keeping the last session's value.
         /// </summary>
-        [UnityEngine.RuntimeInitializeOnLoadMethodAttribute(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetForPlayMode() => isServer = null;
     }
 
@@ -57,7 +57,7 @@ namespace Casino.Common
             Username = username ?? "";
         }
 
-        public override string ToString() => Username + " (" + UserId.ToString() + ")";
+        public override string ToString() => Username + " (" + UserId + ")";
     }
 
     /// A chosen look: one letter per slot, `a` through `z`, in slot order.

@@ -30,7 +30,7 @@ namespace Casino.Common.Http
         /// Network failures are recognized by their code rather than by Status; ApiResponseReader
         /// pairs this code with status 0.
         /// </summary>
-        public bool IsNetworkError => Code == "network_error";
+        public bool IsNetworkError => Code == ClientErrorCodes.Network;
     }
 
     /// <summary>The JSON conventions every API exchange uses.</summary>

@@ -22,7 +22,7 @@ namespace Casino.Common.Tables
     public sealed class RouletteTableState
     {
         [JsonProperty("p")]
-        public string Phase = "closed";
+        public string Phase = RouletteTablePhases.Closed;
         [JsonProperty("w")]
         public int Number = -1;
         [JsonProperty("d")]

@@ -164,7 +164,7 @@ namespace Casino.Common.Tables
             // Null when the client is not connected or has no player object.
             return NetworkManager.ConnectedClients.TryGetValue(clientId, out var client) && client.PlayerObject != null
                 ? client.PlayerObject.transform.position
-                : (Vector3?)null;
+                : null;
         }
 
         public void RequestSit()
@@ -252,7 +252,7 @@ namespace Casino.Common.Tables
         /// <summary>
         /// The short JSON keys keep the serialized state small enough to stay under MaxStateBytes.
         /// </summary>
-        [JsonProperty("p")] public string Phase = "closed";
+        [JsonProperty("p")] public string Phase = PokerTablePhases.Closed;
         [JsonProperty("d")] public double Deadline;
         [JsonProperty("h")] public int Hand;
         [JsonProperty("btn")] public int Button = -1;

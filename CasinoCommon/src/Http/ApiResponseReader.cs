@@ -2,6 +2,7 @@
  * Maps one ApiResponse to a typed value or an ApiException, checking in order: transport failure,
  * success, a problem document with a code, then a fallback chosen by status.
  */
+using Casino.Shared;
 using Newtonsoft.Json;
 
 namespace Casino.Common.Http
@@ -16,7 +17,7 @@ namespace Casino.Common.Http
         {
             if (response.NetworkError != null)
             {
-                throw new ApiException(0, "network_error", response.NetworkError);
+                throw new ApiException(0, ClientErrorCodes.Network, response.NetworkError);
             }
 
             if (response.IsSuccess)
@@ -36,7 +37,7 @@ namespace Casino.Common.Http
                 {
                     throw new ApiException(
                         response.Status,
-                        "unexpected_response",
+                        ClientErrorCodes.Unexpected,
                         $"Unreadable response: {error.Message}");
                 }
             }
@@ -51,10 +52,10 @@ namespace Casino.Common.Http
             // message Not Found.
             string fallback = response.Status switch
             {
-                401 => "unauthorized",
-                429 => "rate_limited",
-                400 => "invalid_request",
-                _ => "unexpected_response",
+                401 => ErrorCodes.Unauthorized,
+                429 => ErrorCodes.RateLimited,
+                400 => ErrorCodes.InvalidRequest,
+                _ => ClientErrorCodes.Unexpected,
             };
 
             throw new ApiException(response.Status, fallback, detail ?? $"The server answered {response.Status}.");

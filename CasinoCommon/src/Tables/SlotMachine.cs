@@ -266,7 +266,7 @@ namespace Casino.Common.Tables
         /// limit that Publish enforces.
         /// </summary>
         [JsonProperty("p")]
-        public string Phase = "closed";
+        public string Phase = SlotMachinePhases.Closed;
 
         [JsonProperty("u")]
         public string UserId = "";

@@ -301,7 +301,7 @@ namespace Casino.Common.Tables
         /// Short keys shrink every published state against the MaxStateBytes limit.
         /// </summary>
         [Newtonsoft.Json.JsonProperty("p")]
-        public string Phase = "closed";
+        public string Phase = BlackjackTablePhases.Closed;
 
         [Newtonsoft.Json.JsonProperty("s")]
         public List<BlackjackSeatState> Seats = new List<BlackjackSeatState>();
