@@ -48,13 +48,12 @@ public sealed class WorldSign : MonoBehaviour
             if (label.text == value) return;
             label.text = value;
             var wanted = label.GetPreferredValues(value);
-            var step = letterHeight;
             // Width rounds up to whole letter heights and height to halves, which limits how many
             // meshes get cached. With letterHeight 0.1 and text 0.73 by 0.12, the plate comes out
             // 0.9 by 0.2.
             plate.sharedMesh = RoundedMesh.Get(
-                Mathf.Ceil((wanted.x + letterHeight * Padding * 2) / step) * step,
-                Mathf.Ceil((wanted.y + letterHeight * Padding) / (step / 2)) * step / 2, 0.004f);
+                Mathf.Ceil((wanted.x + letterHeight * Padding * 2) / letterHeight) * letterHeight,
+                Mathf.Ceil((wanted.y + letterHeight * Padding) / (letterHeight / 2)) * letterHeight / 2, 0.004f);
         }
     }
 

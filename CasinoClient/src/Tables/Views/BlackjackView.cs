@@ -27,9 +27,9 @@ public sealed class BlackjackView : TableView
 
     private const float DealerCardSize = 1.35f;
 
-    private const float DealerCardGap = 0.20250002f;
-    private const float HoleCardOffset = 0.10125001f;
-    private const float DealerTotalOffset = 0.253125f;
+    private const float DealerCardGap = 0.15f * DealerCardSize;
+    private const float HoleCardOffset = DealerCardGap / 2;
+    private const float DealerTotalOffset = DealerCardGap * 1.25f;
     private const float DealerTotalSize = 0.055f;
     private const float LabelHeight = 0.05f;
     private const float HandGap = 0.26f;
@@ -66,10 +66,10 @@ public sealed class BlackjackView : TableView
         }
 
         var changed = shown == null;
-        var resolving = state.Phase == "results";
+        var resolving = state.Phase == BlackjackTablePhases.Results;
         // True only on the step into results from another phase, so reactions fire once per round
         // and not on a first view that opens mid-results.
-        var showdown = !changed && resolving && shown!.Phase != "results";
+        var showdown = !changed && resolving && shown!.Phase != BlackjackTablePhases.Results;
         shown = state;
 
         Pieces.Begin(Shoe);

@@ -9,7 +9,6 @@ using Casino.Client.Api;
 using Casino.Shared.Contracts;
 using System;
 using System.Threading.Tasks;
-using DisplayDto = Casino.Shared.Contracts.FriendsResponse;
 
 /// <summary>The signed-in player's live friends list, loaded once and then kept current by push events.</summary>
 public sealed class FriendsDirectory(ApiClient api)
@@ -22,7 +21,7 @@ public sealed class FriendsDirectory(ApiClient api)
     /// </summary>
     private int epoch;
 
-    public DisplayDto Current { get; private set; } = new();
+    public FriendsResponse Current { get; private set; } = new();
     public event Action? Changed;
 
     public bool IsFriend(Guid userId) => Find(userId) is not null;
@@ -49,7 +48,7 @@ public sealed class FriendsDirectory(ApiClient api)
     {
         epoch++;
         refreshInFlight = null;
-        Current = new DisplayDto();
+        Current = new FriendsResponse();
         Changed?.Invoke();
     }
 

@@ -155,7 +155,7 @@ namespace Casino.Client
             catch (Exception exception)
             {
                 Debug.LogWarning("[Casino] Gateway " + url + ": " + exception.Message);
-                throw new ApiException(0, "network_error", ServerUnreachableMessage);
+                throw new ApiException(0, ClientErrorCodes.Network, ServerUnreachableMessage);
             }
         }
 

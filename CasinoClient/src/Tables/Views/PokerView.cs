@@ -42,7 +42,7 @@ namespace Casino.Client.Tables.Views
             var first = shown == null;
             // True only on the frame the phase turns to results and never on the first render, so
             // each seat reacts once per hand.
-            var results = !first && state.Phase == "results" && shown.Phase != "results";
+            var results = !first && state.Phase == PokerTablePhases.Results && shown.Phase != PokerTablePhases.Results;
             shown = state;
             shownCardsHand = table.MyCardsHand;
 
@@ -72,7 +72,7 @@ namespace Casino.Client.Tables.Views
 
             // One pile holding what is not in front of anyone, instead of every uncontested bet
             // snapping back to the dealer mid-hand.
-            if (state.Phase != "results" && state.Pot > 0)
+            if (state.Phase != PokerTablePhases.Results && state.Pot > 0)
             {
                 // Street bets are drawn by each seat, so this pile holds only the rest: a pot of
                 // 300 with 120 in front of players shows 180, and Chips draws nothing for zero or

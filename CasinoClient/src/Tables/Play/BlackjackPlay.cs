@@ -52,7 +52,7 @@ namespace Casino.Client.Tables.Play
         }
 
         protected override IReadOnlyList<BlackjackTable> Tables => BlackjackTable.Spawned;
-        protected override float SitDistance => 4;
+        protected override float SitDistance => BlackjackTable.SitDistance;
         public override void Dispose()
         {
             BlackjackTable.Notice -= OnNotice;
@@ -131,15 +131,15 @@ namespace Casino.Client.Tables.Play
             credits.text = BalanceText;
             // Betting controls show only in the betting phase, before this seat has a bet down and
             // while the seat is not waiting.
-            bool betting = state.Phase == "betting" && seat.Bet == 0 && !seat.Waiting;
-            foreach (var b in this.betting) b.gameObject.SetActive(betting);
+            bool bettingOpen = state.Phase == BlackjackTablePhases.Betting && seat.Bet == 0 && !seat.Waiting;
+            foreach (var b in betting) b.gameObject.SetActive(bettingOpen);
             clear.Usable = amount > 0;
             // An unknown balance does not block the bet.
             bet.Usable = amount >= state.MinBet && amount <= state.MaxBet && amount <= (Balance ?? amount);
             bet.Text = amount > 0 ? "BET " + ClientText.Credits(amount) : "BET";
             // Outside betting, drawing 0 clears the pending chips from the spot.
-            ShowPending(betting ? amount : 0);
-            bool acting = state.Phase == "playing" && state.ActiveSeat == seat.Seat && !seat.Waiting;
+            ShowPending(bettingOpen ? amount : 0);
+            bool acting = state.Phase == BlackjackTablePhases.Playing && state.ActiveSeat == seat.Seat && !seat.Waiting;
             foreach (var (button, action) in actions)
             {
                 button.gameObject.SetActive(acting);
@@ -147,7 +147,7 @@ namespace Casino.Client.Tables.Play
                 // usable.
                 button.Usable = (state.ActiveActions & (int)action) != 0;
             }
-            bool insuring = state.Phase == "insurance" && seat.Bet > 0 && !seat.InsuranceDecided && !seat.Waiting;
+            bool insuring = state.Phase == BlackjackTablePhases.Insurance && seat.Bet > 0 && !seat.InsuranceDecided && !seat.Waiting;
             insure.gameObject.SetActive(insuring);
             decline.gameObject.SetActive(insuring);
             // The insurance price shown is half the seat's bet, rounded down by integer division.

@@ -136,11 +136,11 @@ public sealed class LocalPlayerController : NetworkBehaviour
         {
             // Mouse delta is already per frame, so only the stick part is multiplied by deltaTime;
             // at 60 fps a full right tilt turns 140/60 ≈ 2.3 degrees that frame.
-            var look2 = look!.ReadValue<Vector2>() * mouseSensitivity + lookStick!.ReadValue<Vector2>() * (stickSensitivity * Time.deltaTime);
-            transform.Rotate(0, look2.x, 0, Space.World);
+            var lookDelta = look!.ReadValue<Vector2>() * mouseSensitivity + lookStick!.ReadValue<Vector2>() * (stickSensitivity * Time.deltaTime);
+            transform.Rotate(0, lookDelta.x, 0, Space.World);
             // Upward look lowers Pitch, clamped to the limits; from -65 an upward delta of 10
             // gives -75, clamped to -70.
-            Pitch = Mathf.Clamp(Pitch - look2.y, MinPitch, MaxPitch);
+            Pitch = Mathf.Clamp(Pitch - lookDelta.y, MinPitch, MaxPitch);
         }
 
         // A small constant downward speed while grounded keeps the controller pressed onto the

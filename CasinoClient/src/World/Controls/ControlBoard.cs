@@ -81,10 +81,10 @@ public sealed class ControlBoard
         for (var i = 0; i < ChipsInTrayStack; i++)
         {
             var chip = Object.Instantiate(prefab, body).transform;
-            chip.localPosition = Vector3.back * (i * 0.014f);
+            chip.localPosition = Vector3.back * (i * CasinoLook.ChipHeight);
             chip.localRotation = Quaternion.Euler(-90, 0, 0);
         }
-        var size = 0.075f * scale;
+        var size = CasinoLook.ChipWidth * scale;
         var button = Clickable(root, new(size * 1.1f, size * 1.1f, size), Vector3.back * size * 0.3f);
         // With no plate or label, a chip shows no colour or dimming. Its sink of -0.03 is
         // negative, so a press pushes the stack further out than hover's 0.02.

@@ -45,7 +45,7 @@ namespace Casino.Client.Tables.Views
         /// until that count reaches Reels.
         /// </summary>
         public bool Spinning => stopped < Reels;
-        private int Reels => Look.ReelCells.Length / 3;
+        private int Reels => Look.ReelCells.Length / SlotsRules.RowCount;
 
         protected override void Awake()
         {
@@ -133,12 +133,12 @@ namespace Casino.Client.Tables.Views
                 // arrives, the next at 0.9, then 1.2 and so on.
                 stopsAt = Time.time + SpinSeconds;
             }
-            else if (state.Phase == "spinning")
+            else if (state.Phase == SlotMachinePhases.Spinning)
             {
                 // A spinning phase without a new count only flickers; no stop time is set.
                 StartReels();
             }
-            else if (shown.Phase == "spinning" && stopsAt < 0)
+            else if (shown.Phase == SlotMachinePhases.Spinning && stopsAt < 0)
             {
                 // The spin ended without a scheduled stop, so the reels stand still at once.
                 StopReels();
@@ -157,7 +157,7 @@ namespace Casino.Client.Tables.Views
             {
                 nextFlicker = Time.time + 0.06f;
                 // Only reels not yet stopped flicker; stopped ones keep their final cells.
-                for (var cell = stopped * 3; cell < Look.ReelCells.Length; cell++)
+                for (var cell = stopped * SlotsRules.RowCount; cell < Look.ReelCells.Length; cell++)
                     Show(cell, Symbols[UnityEngine.Random.Range(0, Symbols.Length)]);
             }
 
@@ -166,7 +166,7 @@ namespace Casino.Client.Tables.Views
 
             ShowReels(shown, stopped, stopped + 1);
             stopped++;
-            if (CasinoLook.Current != null) CasinoAudio.PlayAt(CasinoLook.Current.ReelStopSounds, transform.position, SpinSeconds);
+            if (CasinoLook.Current != null) CasinoAudio.PlayAt(CasinoLook.Current.ReelStopSounds, transform.position, 0.6f);
 
             if (!Spinning)
             {
@@ -181,8 +181,8 @@ namespace Casino.Client.Tables.Views
         {
             for (var cell = 0; cell < winning.Length; cell++)
             {
-                var reel = cell / 3;
-                var row = cell % 3;
+                var reel = cell / SlotsRules.RowCount;
+                var row = cell % SlotsRules.RowCount;
                 // A cell wins when a valid win line passes through its row on that reel and the
                 // reel is among the first Count from the left; for example, a line whose entries
                 // are all 1 with Count 3 lights the middle row of reels 0 to 2.
@@ -207,11 +207,11 @@ namespace Casino.Client.Tables.Views
         private void ShowReels(SlotMachineState state, int from, int to)
         {
             for (var reel = from; reel < to; reel++)
-                for (var row = 0; row < 3; row++)
+                for (var row = 0; row < SlotsRules.RowCount; row++)
                 {
                     // Reels or rows the state does not carry get a fixed filler pattern.
                     var known = state.Reels.Count > reel && state.Reels[reel].Count > row;
-                    Show(reel * 3 + row, known ? state.Reels[reel][row] :
+                    Show(reel * SlotsRules.RowCount + row, known ? state.Reels[reel][row] :
                          Symbols[(reel * 2 + row) % Symbols.Length]);   // filler, not a real outcome
                 }
         }

@@ -18,6 +18,7 @@ using Casino.Client.World.Controls;
 using Casino.Common;
 using Casino.Common.Http;
 using Casino.Common.Tables;
+using Casino.Shared;
 using Casino.Shared.Contracts;
 using Unity.Netcode;
 using UnityEngine;
@@ -416,7 +417,7 @@ namespace Casino.Client.UI
             historyList = root.Q<ScrollView>("history-list");
             loadMore = root.Q<Button>("load-more");
 
-            username.maxLength = 20;
+            username.maxLength = UsernameRules.MaxLength;
             password.isPasswordField = true;
             passwordConfirm.isPasswordField = true;
             remember.value = true;
@@ -544,7 +545,7 @@ namespace Casino.Client.UI
             tabRegister.EnableInClassList("tab--active", register);
             passwordConfirm.style.display = register ? DisplayStyle.Flex : DisplayStyle.None;
             loginHint.style.display = register ? DisplayStyle.Flex : DisplayStyle.None;
-            loginHint.text = ClientText.UsernameHint + " Passwords need at least " + 8 + " characters. Usernames can't be changed later.";
+            loginHint.text = ClientText.UsernameHint + " Passwords need at least " + PasswordRules.MinLength + " characters. Usernames can't be changed later.";
             submit.text = register ? "Create account" : "Log in";
             HideError(loginError);
         }
@@ -771,14 +772,13 @@ namespace Casino.Client.UI
                 BlackjackTable.Spawned.FirstOrDefault(t => t.State.Seats.Any(s => s.UserId == seatId)) as ICasinoTable
                 ?? SlotMachine.Spawned.FirstOrDefault(m => m.IsSeated(friend.UserId)) as ICasinoTable
                 ?? RouletteTable.Spawned.FirstOrDefault(t => t.IsSeated(friend.UserId)) as ICasinoTable
-                ?? PokerTable.Spawned.FirstOrDefault(t => t.IsSeated(friend.UserId)) as ICasinoTable;
+                ?? PokerTable.Spawned.FirstOrDefault(t => t.IsSeated(friend.UserId));
             Vector3 friendPosition = body.transform.position;
             float friendHeading = body.transform.eulerAngles.y;
-            var friendTable = seatedOn;
             // The friend's table position, when there is one, is passed so VisitSpot can choose
             // the spot relative to the table; it also returns the heading to face.
             var spot = CasinoWorld.VisitSpot(friendPosition, friendHeading,
-                friendTable?.transform.position, out var heading);
+                seatedOn?.transform.position, out var heading);
             controller.Teleport(spot, heading);
             friendsPanel.Close();
             ApplyInputMode();
@@ -902,7 +902,7 @@ namespace Casino.Client.UI
                 if (epoch != sessionEpoch) return;
                 balance.text = ClientText.Credits(result.Balance);
             }
-            catch (ApiException ex) when (ex.Code == "daily_already_claimed")
+            catch (ApiException ex) when (ex.Code == ErrorCodes.DailyAlreadyClaimed)
             {
                 // another client got here first; fall through and refresh the truth
             }

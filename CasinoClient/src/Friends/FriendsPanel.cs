@@ -12,6 +12,7 @@ using System;
 using System.Threading.Tasks;
 using Casino.Client.Api;
 using Casino.Client.UI;
+using Casino.Common.Http;
 using Casino.Shared;
 using Casino.Shared.Contracts;
 using UnityEngine;
@@ -79,7 +80,7 @@ namespace Casino.Client.Friends
             addRow.AddToClassList("friends-add");
             // The handler runs during the trickle-down phase, so Return or keypad Enter sends the
             // request before the text field itself sees the key.
-            addName = new TextField { maxLength = 20 };
+            addName = new TextField { maxLength = UsernameRules.MaxLength };
             addName.AddToClassList("friends-input");
             addName.RegisterCallback<KeyDownEvent>(
                 e => { if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) AddFriend(); },
@@ -132,7 +133,7 @@ namespace Casino.Client.Friends
             donate.AddToClassList("primary-small");
             donateRow.Add(donate);
             profileView.Add(donateRow);
-            var giveHint = new Label($"Up to {ClientText.Credits(10_000)} credits a day, once your account is {12} days old.");
+            var giveHint = new Label($"Up to {ClientText.Credits(Economy.DailyDonationLimit)} credits a day, once your account is {Economy.MinAccountAgeDaysToDonate} days old.");
             giveHint.AddToClassList("hint");
             profileView.Add(giveHint);
             donateMessage = new Label();
@@ -439,22 +440,22 @@ namespace Casino.Client.Friends
             {
                 try
                 {
-                    var balance = await api.DonateAsync(request);
+                    var response = await api.DonateAsync(request);
                     // The pending gift is forgotten only once the server confirms it.
                     unsureDonation = null;
                     donateAmount.value = "";
                     SetDonateMessage(
                         $"You gave {friend.Username} {ClientText.Credits(amount)} credits. "
-                        + $"Your balance: {ClientText.Credits(balance.Balance)}.",
+                        + $"Your balance: {ClientText.Credits(response.Balance)}.",
                         error: false);
-                    BalanceChanged?.Invoke(balance.Balance);
+                    BalanceChanged?.Invoke(response.Balance);
                 }
-                catch (Casino.Common.Http.ApiException e)
+                catch (ApiException e)
                 {
                     // Only an error that leaves the outcome unknown keeps the request for a retry.
                     // Any other failure clears it, so the next press builds a new gift. The
                     // rethrow lets RunProfile show the message.
-                    unsureDonation = e.Code == "network_error" || e.Status >= 500 ? request : null;
+                    unsureDonation = e.Code == ClientErrorCodes.Network || e.Status >= 500 ? request : null;
                     throw;
                 }
             });

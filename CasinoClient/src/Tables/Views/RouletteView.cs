@@ -61,8 +61,8 @@ namespace Casino.Client.Tables.Views
             var number = state.Number >= 0 ? state.Number :
                          state.History.Count > 0 ? state.History[0] : 0;
             // How far into the spin the ball is: 1 released, 0 at rest (and through Betting).
-            var rolling = state.Phase == "spinning" ?
-                          Mathf.Clamp01((float)SecondsUntil(state.Deadline) / 6f) : 0;   // spec: Spinning lasts 6 seconds
+            var rolling = state.Phase == RouletteTablePhases.Spinning ?
+                          Mathf.Clamp01((float)SecondsUntil(state.Deadline) / RouletteTable.SpinSeconds) : 0;
             Look.Ball.localPosition = BallPosition(number, rolling);
         }
 
@@ -94,7 +94,7 @@ namespace Casino.Client.Tables.Views
             // lands at about 19.46 degrees.
             var index = 0;
             while (RouletteWheel.Order[index] != number) index++;
-            return index * 360f / 37f;
+            return index * 360f / RouletteWheel.NumberCount;
         }
 
         private void Render(RouletteTableState state)
@@ -104,11 +104,11 @@ namespace Casino.Client.Tables.Views
             var look = CasinoLook.Current;
             // The ball sound plays once, on the transition into spinning, and never on the first
             // render.
-            if (!first && look != null && state.Phase == "spinning" && shown.Phase != "spinning")
+            if (!first && look != null && state.Phase == RouletteTablePhases.Spinning && shown.Phase != RouletteTablePhases.Spinning)
                 CasinoAudio.PlayAt(look.BallSounds, transform.position);
 
-            var results = state.Phase == "results";
-            var result = !first && results && shown.Phase != "results";
+            var results = state.Phase == RouletteTablePhases.Results;
+            var result = !first && results && shown.Phase != RouletteTablePhases.Results;
             shown = state;
             // The newest six numbers, padded with spaces, become a suffix for the table sign.
             history = state.History.Count == 0 ? "" :

@@ -41,7 +41,7 @@ namespace Casino.Client.Tables.Play
         }
 
         protected override IReadOnlyList<PokerTable> Tables => PokerTable.Spawned;
-        protected override float SitDistance => 4;
+        protected override float SitDistance => PokerTable.SitDistance;
         public override void Dispose()
         {
             PokerTable.Notice -= OnNotice;

@@ -38,7 +38,7 @@ namespace Casino.Client.Tables.Play
         /// <summary>
         /// One highlight per number from 0 to 36, indexed by the number itself.
         /// </summary>
-        private readonly GameObject[] marks = new GameObject[37];
+        private readonly GameObject[] marks = new GameObject[RouletteWheel.NumberCount];
         private long chip = ChipValues[0];
         /// <summary>
         /// Both times start far in the past, so the repeat delay and the wheel hold are already
@@ -63,7 +63,7 @@ namespace Casino.Client.Tables.Play
         }
 
         protected override IReadOnlyList<RouletteTable> Tables => RouletteTable.Spawned;
-        protected override float SitDistance => 4;
+        protected override float SitDistance => RouletteTable.SitDistance;
         public override void Dispose()
         {
             RouletteTable.Notice -= OnNotice;
@@ -87,8 +87,8 @@ namespace Casino.Client.Tables.Play
             var tableTransform = Table.transform;
             // The wheel shot holds while spinning and for WheelSeconds into results, so the
             // landing is seen before the camera returns to the layout.
-            bool spinning = phase == "spinning"
-                || (phase == "results" && Time.unscaledTime < landedAt + WheelSeconds);
+            bool spinning = phase == RouletteTablePhases.Spinning
+                || (phase == RouletteTablePhases.Results && Time.unscaledTime < landedAt + WheelSeconds);
             // The layout shot aims 0.35 against the table's right axis and 0.12 against its
             // forward axis from the layout centre, and it stands further back and higher than the
             // wheel shot.
@@ -152,17 +152,17 @@ namespace Casino.Client.Tables.Play
             if (phase != state.Phase)
             {
                 phase = state.Phase;
-                if (phase == "results") landedAt = Time.unscaledTime;
-                else if (phase == "spinning" && seat.Bets.Count > 0) lastBets = seat.Bets;
+                if (phase == RouletteTablePhases.Results) landedAt = Time.unscaledTime;
+                else if (phase == RouletteTablePhases.Spinning && seat.Bets.Count > 0) lastBets = seat.Bets;
             }
-            bool betting = phase == "betting";
+            bool betting = phase == RouletteTablePhases.Betting;
             // The pointer's world position is brought into layout space and then into layout
             // coordinates to find the spot under it; outside betting nothing is hovered.
             hovered = betting && layout.Hovered
                 ? RouletteLayout.SpotAt(RouletteLayout.FromTable(Look.Layout.InverseTransformPoint(layout.PointerPosition), Look.LayoutSize))
                 : null;
             // -1 matches no mark, so outside results only the hover highlights can show.
-            int result = phase == "results" ? state.Number : -1;
+            int result = phase == RouletteTablePhases.Results ? state.Number : -1;
             for (int i = 0; i < marks.Length; i++)
                 marks[i].SetActive(i == result || (hovered != null && hovered.Numbers.Contains(i)));
             credits.text = BalanceText;
@@ -173,8 +173,8 @@ namespace Casino.Client.Tables.Play
             // resend the same bets.
             repeat.Usable = betting && lastBets.Count > 0 && seat.Bets.Count == 0
                 && !seat.Waiting && Time.unscaledTime > repeatedAt + 2;
-            landed.Text = phase == "results" ? ClientText.RouletteResult(state.Number, seat) : "";
-            info.text = phase == "results" ? ClientText.RouletteResult(state.Number, seat)
+            landed.Text = phase == RouletteTablePhases.Results ? ClientText.RouletteResult(state.Number, seat) : "";
+            info.text = phase == RouletteTablePhases.Results ? ClientText.RouletteResult(state.Number, seat)
                 : hovered != null ? ClientText.RouletteSpotInfo(hovered, RouletteRules.Default)
                 : betting ? Help : "";
         }
@@ -197,7 +197,7 @@ namespace Casino.Client.Tables.Play
         /// <summary>
         /// The balance is not fetched again while the wheel is spinning.
         /// </summary>
-        private void OnNotice(RouletteTable table, string text) { ShowNotice(text); if (phase != "spinning") RefreshBalance(); }
+        private void OnNotice(RouletteTable table, string text) { ShowNotice(text); if (phase != RouletteTablePhases.Spinning) RefreshBalance(); }
         private void OnBalance(long value) => Balance = value;
     }
 }

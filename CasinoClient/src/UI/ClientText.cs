@@ -16,6 +16,7 @@ using Casino.Games.Roulette;
 using Casino.Games.Slots;
 using Casino.Shared;
 using Casino.Shared.Contracts;
+using Casino.Shared.Ledger;
 
 namespace Casino.Client.UI;
 
@@ -24,7 +25,7 @@ namespace Casino.Client.UI;
 /// </summary>
 public static class ClientText
 {
-    public static readonly string UsernameHint = $"Usernames are {3}–{20} characters: letters, digits and _.";
+    public static readonly string UsernameHint = $"Usernames are {UsernameRules.MinLength}–{UsernameRules.MaxLength} characters: letters, digits and _.";
 
     /// <summary>
     /// Invariant "N0" groups thousands with commas and drops decimals, so 1234567 reads "1,234,567"
@@ -45,16 +46,16 @@ public static class ClientText
     /// </summary>
     public static string ErrorMessage(Exception error) => error switch
     {
-        ApiException { Code: "network_error" } => "Can't reach the casino server. Check your connection and try again.",
-        ApiException { Code: "invalid_credentials" } => "Wrong username or password.",
-        ApiException { Code: "account_locked" } => "Too many failed attempts. Try again in a few minutes.",
-        ApiException { Code: "username_taken" } => "That username is already taken.",
-        ApiException { Code: "invalid_username" } => UsernameHint,
-        ApiException { Code: "rate_limited" } => "Too many attempts. Wait a minute and try again.",
-        ApiException { Code: "daily_already_claimed" } => "You already claimed today's bonus.",
-        ApiException { Code: "user_not_found" } => "There's no player with that name.",
-        ApiException { Code: "insufficient_funds" } => "You don't have enough credits.",
-        ApiException { Code: "unauthorized" or "invalid_refresh_token" } => "Your session has ended. Please log in again.",
+        ApiException { Code: ClientErrorCodes.Network } => "Can't reach the casino server. Check your connection and try again.",
+        ApiException { Code: ErrorCodes.InvalidCredentials } => "Wrong username or password.",
+        ApiException { Code: ErrorCodes.AccountLocked } => "Too many failed attempts. Try again in a few minutes.",
+        ApiException { Code: ErrorCodes.UsernameTaken } => "That username is already taken.",
+        ApiException { Code: ErrorCodes.InvalidUsername } => UsernameHint,
+        ApiException { Code: ErrorCodes.RateLimited } => "Too many attempts. Wait a minute and try again.",
+        ApiException { Code: ErrorCodes.DailyAlreadyClaimed } => "You already claimed today's bonus.",
+        ApiException { Code: ErrorCodes.UserNotFound } => "There's no player with that name.",
+        ApiException { Code: ErrorCodes.InsufficientFunds } => "You don't have enough credits.",
+        ApiException { Code: ErrorCodes.Unauthorized or ErrorCodes.InvalidRefreshToken } => "Your session has ended. Please log in again.",
         ApiException api when !string.IsNullOrEmpty(api.Message) => api.Message,
         ApiException api => $"Something went wrong ({api.Code}).",
         _ => $"Something went wrong: {error.Message}",
@@ -70,9 +71,9 @@ public static class ClientText
             return UsernameHint;
         }
         // A null password fails here as too short, so the comparison below never sees it.
-        if (password == null || password.Length < 8)
+        if (password == null || password.Length < PasswordRules.MinLength)
         {
-            return $"Passwords need at least {8} characters.";
+            return $"Passwords need at least {PasswordRules.MinLength} characters.";
         }
         if (password != passwordConfirm)
         {
@@ -87,17 +88,17 @@ public static class ClientText
     /// </summary>
     public static string HistoryDescription(WalletHistoryEntry entry) => entry.Type switch
     {
-        "SIGNUP" => "Welcome credits",
-        "DAILY_BONUS" => "Daily bonus",
-        "DONATION" => entry.Amount < 0
+        TransactionTypes.Signup => "Welcome credits",
+        TransactionTypes.DailyBonus => "Daily bonus",
+        TransactionTypes.Donation => entry.Amount < 0
             ? $"Gift to {entry.CounterpartyUsername ?? "a friend"}"
             : $"Gift from {entry.CounterpartyUsername ?? "a friend"}",
-        "BET" => "Bet",
-        "PAYOUT" => "Payout",
-        "POKER_BET" => "Poker bet",
-        "POKER_WIN" => "Poker win",
-        "REFUND" => "Refund",
-        "ADJUSTMENT" => "Adjustment",
+        TransactionTypes.Bet => "Bet",
+        TransactionTypes.Payout => "Payout",
+        TransactionTypes.PokerBet => "Poker bet",
+        TransactionTypes.PokerWin => "Poker win",
+        TransactionTypes.Refund => "Refund",
+        TransactionTypes.Adjustment => "Adjustment",
         _ => entry.Type,
     };
 
@@ -179,12 +180,12 @@ public static class ClientText
 
     public static string TablePhase(string phase) => phase switch
     {
-        "closed" => "Opening…",
-        "waiting" => "Waiting for players",
-        "betting" => "Place your bets",
-        "insurance" => "Insurance?",
-        "playing" => "Playing",
-        "results" => "Results",
+        BlackjackTablePhases.Closed => "Opening…",
+        BlackjackTablePhases.Waiting => "Waiting for players",
+        BlackjackTablePhases.Betting => "Place your bets",
+        BlackjackTablePhases.Insurance => "Insurance?",
+        BlackjackTablePhases.Playing => "Playing",
+        BlackjackTablePhases.Results => "Results",
         _ => phase,
     };
 
@@ -246,11 +247,11 @@ public static class ClientText
 
     public static string RoulettePhase(string phase) => phase switch
     {
-        "closed" => "Opening…",
-        "waiting" => "Waiting for players",
-        "betting" => "Place your bets",
-        "spinning" => "No more bets",
-        "results" => "Results",
+        RouletteTablePhases.Closed => "Opening…",
+        RouletteTablePhases.Waiting => "Waiting for players",
+        RouletteTablePhases.Betting => "Place your bets",
+        RouletteTablePhases.Spinning => "No more bets",
+        RouletteTablePhases.Results => "Results",
         _ => phase,
     };
 
@@ -335,13 +336,13 @@ public static class ClientText
 
     public static string PokerPhase(string phase) => phase switch
     {
-        "closed" => "Opening…",
-        "waiting" => "Waiting for another player",
-        "starting" => "Next hand",
-        "dealing" => "Dealing",
-        "playing" => "Playing",
-        "runout" => "All-in",
-        "results" => "Results",
+        PokerTablePhases.Closed => "Opening…",
+        PokerTablePhases.Waiting => "Waiting for another player",
+        PokerTablePhases.Starting => "Next hand",
+        PokerTablePhases.Dealing => "Dealing",
+        PokerTablePhases.Playing => "Playing",
+        PokerTablePhases.Runout => "All-in",
+        PokerTablePhases.Results => "Results",
         _ => phase,
     };
 
@@ -393,10 +394,10 @@ public static class ClientText
 
     public static string GameName(string gameType) => gameType switch
     {
-        "blackjack" => "Blackjack",
-        "roulette" => "Roulette",
-        "slots" => "Slots",
-        "poker" => "Poker",
+        GameTypes.Blackjack => "Blackjack",
+        GameTypes.Roulette => "Roulette",
+        GameTypes.Slots => "Slots",
+        GameTypes.Poker => "Poker",
         _ => gameType,
     };
 
@@ -419,15 +420,15 @@ public static class ClientText
             lines.Add($"Biggest win: {(game.BiggestWin > 0 ? $"+{Credits(game.BiggestWin)}" : "–")}");
             // The extra lines are tied to their game's block, and are skipped when the server sent
             // no extra stats for that game.
-            if (game.GameType == "blackjack" && stats.Blackjack != null)
+            if (game.GameType == GameTypes.Blackjack && stats.Blackjack != null)
             {
                 lines.Add($"Natural blackjacks: {Credits(stats.Blackjack.NaturalBlackjacks)}    Hands: {Credits(stats.Blackjack.HandsPlayed)}    Busts: {Credits(stats.Blackjack.Busts)}");
             }
-            if (game.GameType == "slots" && stats.Slots != null)
+            if (game.GameType == GameTypes.Slots && stats.Slots != null)
             {
                 lines.Add($"Jackpots: {Credits(stats.Slots.Jackpots)}    Three of a kind: {Credits(stats.Slots.ThreeOfAKinds)}    Winning lines: {Credits(stats.Slots.LinesWon)}");
             }
-            if (game.GameType == "poker" && stats.Poker != null)
+            if (game.GameType == GameTypes.Poker && stats.Poker != null)
             {
                 // The best hand is stored as space-separated card codes and rendered card by card.
                 // A rank of 0 means none recorded yet.
@@ -459,9 +460,9 @@ public static class ClientText
             return "Enter how many credits to give.";
         }
         // The amount over the cap is still returned in the out value, alongside the message.
-        if (amount > 10000)
+        if (amount > Economy.DailyDonationLimit)
         {
-            return $"You can give at most {Credits(10000)} credits a day.";
+            return $"You can give at most {Credits(Economy.DailyDonationLimit)} credits a day.";
         }
         return null;
     }

@@ -228,7 +228,7 @@ public abstract class TablePlay<TTable> : ITablePlay
         try
         {
             var wallet = await api.GetWalletAsync(default);
-            if (this is not null && asked == balanceVersion)
+            if (asked == balanceVersion)
                 Balance = wallet.Balance;
         }
         catch (Exception error)

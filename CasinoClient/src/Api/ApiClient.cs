@@ -11,6 +11,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Casino.Common.Http;
+using Casino.Shared;
 using Casino.Shared.Contracts;
 
 namespace Casino.Client.Api
@@ -388,7 +389,7 @@ namespace Casino.Client.Api
         /// network is not the user's fault and the refresh token may still be fine.
         /// </summary>
         private static bool IsRejectedSession(ApiException ex)
-            => ex.Status == 401 || ex.Code == "invalid_refresh_token";
+            => ex.Status == 401 || ex.Code == ErrorCodes.InvalidRefreshToken;
 
         /// <summary>
         /// The only place Session is set. With RememberMe false it also clears any token left by an
@@ -421,7 +422,7 @@ namespace Casino.Client.Api
             }
         }
 
-        private static ApiException NotSignedIn() => new(401, "unauthorized", "Not logged in.");
+        private static ApiException NotSignedIn() => new(401, ErrorCodes.Unauthorized, "Not logged in.");
 
         private static T Read<T>(ApiResponse response) => ApiResponseReader.Read<T>(response);
     }

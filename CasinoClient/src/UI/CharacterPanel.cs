@@ -111,7 +111,7 @@ public sealed class CharacterPanel
     private void Surprise()
     {
         // Integer Range excludes 26, so each slot gets a value from 0 to 25.
-        foreach (var (slot, _) in Choices) style[slot] = UnityEngine.Random.Range(0, 26); // each reduced % its own count
+        foreach (var (slot, _) in Choices) style[slot] = UnityEngine.Random.Range(0, PlayerStyle.MaxChoices); // each reduced % its own count
         ShowAndRefresh();
     }
 

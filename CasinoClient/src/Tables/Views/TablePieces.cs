@@ -226,9 +226,9 @@ namespace Casino.Client.Tables.Views
                 // height 0.028 and depth 0.07875.
                 var column = at / ChipsPerColumn;
                 var chip = Object.Instantiate(look.Chips[i].Prefab, stack);
-                chip.transform.localPosition = new Vector3(column % 2 * 0.075f * 1.05f,
-                    at % ChipsPerColumn * 0.014f,
-                    column / 2 * 0.075f * 1.05f);
+                chip.transform.localPosition = new Vector3(column % 2 * CasinoLook.ChipWidth * 1.05f,
+                    at % ChipsPerColumn * CasinoLook.ChipHeight,
+                    column / 2 * CasinoLook.ChipWidth * 1.05f);
                 at++;
             }
             return stack;

@@ -79,7 +79,7 @@ public sealed class SlotsPlay : TablePlay<SlotMachine>
 
     protected override IReadOnlyList<SlotMachine> Tables => SlotMachine.Spawned;
 
-    protected override float SitDistance => 2.2f;
+    protected override float SitDistance => SlotMachine.SitDistance;
 
     /// <summary>The reels are on screen — or a result is still in flight, which is the same thing.</summary>
     private bool Turning => waiting || (view != null && view.Spinning);
@@ -157,7 +157,7 @@ public sealed class SlotsPlay : TablePlay<SlotMachine>
             balanceAfterReels = null;
         }
 
-        var ready = state.Phase == "ready" && !Turning;
+        var ready = state.Phase == SlotMachinePhases.Ready && !Turning;
         less.Usable = ready && betStep > 0;
         // With betStep 2 (50) and MaxBet 100, the next step 100 fits and BET + is usable; with
         // MaxBet 80 it is not.
